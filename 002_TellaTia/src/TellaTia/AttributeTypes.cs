@@ -1,0 +1,18 @@
+namespace TellaTia
+{
+    public enum AttributeType
+    {
+        Service,
+        Characteristic,
+        Descriptor
+    }
+
+    public enum DataFormat
+    {
+        ASCII,
+        UTF8,
+        Dec,
+        Hex,
+        Bin
+    }
+}

@@ -1,0 +1,9 @@
+namespace JaldeDex
+{
+    public class BubbleCorrelation
+    {
+        public int spos;
+        public int epos;
+        public double corr;
+    }
+}

@@ -1,0 +1,7 @@
+namespace JaldeDex
+{
+    public class constants
+    {
+        public const int fs = 256;
+    }
+}
