@@ -80,7 +80,7 @@ namespace JaldeDex
                 int spos = segz[i].startpos;
                 int epos = segz[i].endpos;
 
-                if (Misc.meanOfSegment(swenv, startpos, Math.Min(endpos, swenv.Length - 1)) > 0.2)
+                if (Misc.meanOfSegment(swenv, spos, Math.Min(epos, swenv.Length - 1)) > 0.2)
                 {
                     Misc.fill(ref corr_bellow_negative, spos, epos, 0);
                 }

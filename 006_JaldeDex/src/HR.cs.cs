@@ -514,7 +514,7 @@ namespace JaldeDex
           
 
             var maxmovementwindow = 96;
-            Misc.maxenvelope(finalmovement, maxmovementwindow, 1);
+            finalmovement = Misc.maxenvelope(finalmovement, maxmovementwindow, 1);
 
             var finalspo2 = (double[])spo2.Clone();
 
@@ -614,7 +614,7 @@ var thenumberofepochs = (int)Math.Ceiling(dx.Length / 30d / 256d);
 
             var a2 = Misc.CenterAtZero(Misc.PPG_Stitcher((double[])a.Clone()));
 
-            a2 = Misc.multiply(a, FFT.hamming_periodic(a2.Length));
+            a2 = Misc.multiply(a2, FFT.hamming_periodic(a2.Length));
            var fft_results = FFT.mydft(FilterBuilder.ProcessZeroPhase(FilterBuilder.BPF_1to10_0(), Misc.Medfilt1(a2,15)), 256) ;
 
 
@@ -727,8 +727,8 @@ var thenumberofepochs = (int)Math.Ceiling(dx.Length / 30d / 256d);
 
             var window = myresult.corr_w[maxindex];
 
-            var n_min = (int)Math.Floor(window - (window_step / 2));
-            var n_max = (int)Math.Ceiling(window + (window_step / 2));
+            var n_min = (int)Math.Floor(window - (window_step / 2d));
+            var n_max = (int)Math.Ceiling(window + (window_step / 2d));
 
 
 

@@ -5422,6 +5422,7 @@ namespace JaldeDex
             double[] ret = FilterBuilder.Process(fb, a);
 
             int realr = a.Length;
+            Array.Copy(ret, step - 1, ret, (step - 1) / 2, realr - step + 1);
 
             double[] br = new double[step - 2];
             br[0] = a[0];

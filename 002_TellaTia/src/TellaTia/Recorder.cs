@@ -1398,7 +1398,7 @@ namespace TellaTia
 				
 				if (lpf)
 				{
-					oxiwavecentered = FilterBuilder.ProcessZeroPhase(FilterBuilder.BPF_0_5to10_0(), Misc.NansToZeros(oxiwavecentered));
+					oxiwavecentered = FilterBuilder.ProcessZeroPhase(FilterBuilder.BPF_0_5to10(), Misc.NansToZeros(oxiwavecentered));
 					
 					return oxiwavecentered;
 				}
