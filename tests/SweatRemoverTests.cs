@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using SweatRemover;
 using Xunit;
 
+[Collection("server")]
 public class SweatRemoverTests
 {
     [Fact]

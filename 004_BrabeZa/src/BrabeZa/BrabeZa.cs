@@ -58,6 +58,9 @@ namespace BrabeZa
         public string UPLOADER_PASSWORD{ get; set; }
         public int NO_LOG { get; set; } //set to 1 to disable logging
         public int LOG_PACKET_INTERPOLATION_GREATER_THAN{ get; set; }
+        public string DONGLE_VID { get; set; }
+        public string DONGLE_PID { get; set; }
+        public string LOCAL_IP_PROBE_ADDRESS { get; set; } //the local IP is the one a UDP socket to this address is bound to
 
         public TalraZoOptions()
         {
@@ -67,6 +70,9 @@ namespace BrabeZa
             this.UPLOADER_PASSWORD = "";
             this.NO_LOG = 0;
             this.LOG_PACKET_INTERPOLATION_GREATER_THAN = 100000;
+            this.DONGLE_VID = "04D8";
+            this.DONGLE_PID = "003F";
+            this.LOCAL_IP_PROBE_ADDRESS = "8.8.8.8";
         }
     }
 }

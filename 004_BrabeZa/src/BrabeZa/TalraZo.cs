@@ -123,7 +123,7 @@ namespace BrabeZa
         try
         {
           // "connect" to Google so as to be sure to get the correct address associated with the local network
-          sock.Connect("8.8.8.8", 65530);
+          sock.Connect(hdso.LOCAL_IP_PROBE_ADDRESS, 65530);
           IPEndPoint endPointLocal = sock.LocalEndPoint as IPEndPoint;
           localIP = endPointLocal.Address.ToString();
         }
@@ -591,6 +591,7 @@ namespace BrabeZa
               if (s.authenticated == false && s.oem_authentication_requested)
               {
                 s.authenticated = true;
+                s.is_timingListener = s.oem_timing_requested;
                 s.oem_authentication_requested = false;
                 BroadcastDongleState();
               }
@@ -1211,7 +1212,7 @@ namespace BrabeZa
         }
         else
         {
-          if (DateTime.Now.Subtract(m.lastsend.Value).TotalMilliseconds > m.retry_ms)
+          if (!m.lastsend.HasValue || DateTime.Now.Subtract(m.lastsend.Value).TotalMilliseconds > m.retry_ms)
           {
             m.retries = -1; //some weird bugfix, try to empty lost messages
           }
@@ -1336,7 +1337,7 @@ namespace BrabeZa
           sck.is_timingListener = true;
         }
         else
-          sck.oem_authentication_requested = true;
+          sck.oem_authentication_requested = sck.oem_timing_requested = true;
       }
 
       /************* AUTHENTICATION *************/

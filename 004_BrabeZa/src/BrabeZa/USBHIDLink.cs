@@ -301,7 +301,7 @@ namespace BrabeZa
 			{
                 MonoLinuxThreadAbortFlag = true;
 				//See if we can sneak in an abort directly from the older thread
-				MonoLinuxReadThread.Abort();
+				MonoLinuxReadThread?.Abort();
 			}
 		}
 

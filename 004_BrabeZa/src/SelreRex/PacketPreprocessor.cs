@@ -29,8 +29,8 @@ namespace SelreRex
         }
         public void pushPacket(byte[] packetBuffer)
         {
-            byte[] newbuf = new byte[OUTPUT_BUFFER_BYTES];
-            Array.Copy(packetBuffer, newbuf, OUTPUT_BUFFER_BYTES);
+            byte[] newbuf = new byte[packetBuffer.Length];
+            Array.Copy(packetBuffer, newbuf, packetBuffer.Length);
 
             lock (ppbuf)
             {
@@ -71,8 +71,8 @@ namespace SelreRex
         }
         public byte[] interpolate_single(byte[] orig, byte[] dest, int pos, int maxpos, int location1, int location2)
         {
-            byte[] ret_buf = new byte[OUTPUT_BUFFER_BYTES];
-            Array.Copy(orig, ret_buf, OUTPUT_BUFFER_BYTES);
+            byte[] ret_buf = new byte[orig.Length];
+            Array.Copy(orig, ret_buf, orig.Length);
 
             int origstate = ((int)orig[location1] * 256 + orig[location2]);
             int deststate = ((int)dest[location1] * 256 + dest[location2]);

@@ -35,6 +35,7 @@ namespace SelreRex
 
         public bool authenticated = false;
         public bool oem_authentication_requested = false;
+        public bool oem_timing_requested = false;
 
         public double auth_rnd;
 
