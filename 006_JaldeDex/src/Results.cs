@@ -11,7 +11,6 @@ namespace JaldeDex
         public int endpos;
         public int i;
 
-        public segment() { }
         public segment(int startpos, int endpos)
         {
             this.startpos = startpos;

@@ -11,8 +11,6 @@ namespace EDF
 {
     public class EDFSignal
     {
-        public string Label;
-        public string PhysicalDimension;
         public double PhysicalMinimum, PhysicalMaximum, DigitalMinimum, DigitalMaximum;
         public int NumberOfSamplesPerDataRecord;
         internal int Index;
@@ -20,10 +18,7 @@ namespace EDF
 
     public class EDFHeader
     {
-        public string PatientIdentification, RecordingIdentification;
-        public DateTime StartDateTime;
         public int NumberOfBytes, NumberOfDataRecords;
-        public double DurationOfDataRecord;
         public List<EDFSignal> Signals = new List<EDFSignal>();
     }
 
@@ -41,15 +36,11 @@ namespace EDF
             double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
             var h = new EDFHeader();
-            Field(8);
-            h.PatientIdentification = Field(80);
-            h.RecordingIdentification = Field(80);
-            string date = Field(8), time = Field(8);
-            DateTime.TryParseExact(date + " " + time, "dd.MM.yy HH.mm.ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out h.StartDateTime);
+            Field(8 + 80 + 80 + 8 + 8);
             h.NumberOfBytes = (int)Num(Field(8));
             Field(44);
             h.NumberOfDataRecords = (int)Num(Field(8));
-            h.DurationOfDataRecord = Num(Field(8));
+            Field(8);
             int ns = (int)Num(Field(4));
             var cols = new string[10][];
             int[] widths = { 16, 80, 8, 8, 8, 8, 8, 80, 8, 32 };
@@ -61,7 +52,7 @@ namespace EDF
             for (int s = 0; s < ns; s++)
                 h.Signals.Add(new EDFSignal
                 {
-                    Index = s, Label = cols[0][s], PhysicalDimension = cols[2][s],
+                    Index = s,
                     PhysicalMinimum = Num(cols[3][s]), PhysicalMaximum = Num(cols[4][s]),
                     DigitalMinimum = Num(cols[5][s]), DigitalMaximum = Num(cols[6][s]),
                     NumberOfSamplesPerDataRecord = (int)Num(cols[8][s])

@@ -33,15 +33,13 @@ namespace MonoLibUsb
     {
         const byte REG_RD = 0x01, REG_WR = 0x02, SENDPACKET = 0x39, SEND_LIVE = 0x42, SEND_LIVE_CANCEL = 0x47;
 
-        /// <summary>Whether a dongle is plugged in.</summary>
-        public static bool Present = true;
         /// <summary>The version byte the dongle reports (6 is the OEM dongle).</summary>
         public static byte DongleVersion = 0xFF;
         /// <summary>Counter values the dongle skips before its next radio packet, as if they were lost on air.</summary>
         public static int SkipPackets;
 
         public static MonoUsbDeviceHandle OpenDeviceWithVidPid(MonoUsbSessionHandle session, short vendorId, short productId)
-            => new MonoUsbDeviceHandle { IsInvalid = !Present };
+            => new MonoUsbDeviceHandle();
 
         public static int ClaimInterface(MonoUsbDeviceHandle deviceHandle, int interfaceNumber) => deviceHandle.IsInvalid ? -4 : 0;
 
@@ -49,7 +47,7 @@ namespace MonoLibUsb
         public static int InterruptTransfer(MonoUsbDeviceHandle deviceHandle, byte endpoint, IntPtr pData, int length, out int actual_length, int timeout)
         {
             actual_length = 0;
-            if (deviceHandle.IsInvalid || !Present) return -4;
+            if (deviceHandle.IsInvalid) return -4;
             var d = deviceHandle;
             var buf = new byte[length];
             if ((endpoint & 0x80) == 0)

@@ -15,7 +15,6 @@ namespace csmatio.types
         public int[] Dimensions { get; }
         protected MLArray(string name, int[] dims) { Name = name ?? ""; Dimensions = dims; }
         public int M => Dimensions[0];
-        public int N => Dimensions[1];
         internal abstract int ClassType { get; }
         internal virtual bool IsComplex => false;
         internal abstract void WriteContent(BinaryWriter w);
@@ -41,7 +40,6 @@ namespace csmatio.types
         }
 
         public void Set(double val, int m, int n) => re[n * M + m] = val;
-        public double Get(int m, int n) => re[n * M + m];
 
         internal override int ClassType => 6;
         internal override bool IsComplex => im != null;
@@ -56,8 +54,8 @@ namespace csmatio.types
     {
         readonly MLArray[] cells;
         public MLCell(string name, int[] dims) : base(name, dims) { cells = new MLArray[dims[0] * dims[1]]; }
-        public MLArray this[int m, int n] { get => cells[n * M + m]; set => cells[n * M + m] = value; }
-        public MLArray this[int index] { get => cells[index]; set => cells[index] = value; }
+        public MLArray this[int m, int n] { set => cells[n * M + m] = value; }
+        public MLArray this[int index] { set => cells[index] = value; }
 
         internal override int ClassType => 1;
         internal override void WriteContent(BinaryWriter w)

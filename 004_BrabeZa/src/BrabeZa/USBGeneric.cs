@@ -25,7 +25,6 @@ namespace BrabeZa
 		protected byte[] MonoReadData = new byte[64];
 
 		protected FileStream FS_read;
-		FileStream FS_write;
 		protected byte[] readData = new byte[64];
 		protected IAsyncResult usbReadAsyncResult;
 		protected bool asyncEventsEnabled;
@@ -58,7 +57,6 @@ namespace BrabeZa
 			{
 				var handle = CreateFile(path, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
 				FS_read = new FileStream(handle, FileAccess.ReadWrite, reportSize + 1, true);
-				FS_write = FS_read;
 				readData = new byte[reportSize + 1];
 			}
 			catch (Exception)
@@ -85,11 +83,11 @@ namespace BrabeZa
 				Marshal.FreeHGlobal(ptr);
 				return result == 0;
 			}
-			if (FS_write == null)
+			if (FS_read == null)
 				return false;
 			try
 			{
-				FS_write.Write(buf, 0, buf.Length);
+				FS_read.Write(buf, 0, buf.Length);
 				return true;
 			}
 			catch (IOException)
