@@ -20,6 +20,7 @@ namespace Open.Nat
         public int PrivatePort { get; }
         public int PublicPort { get; }
         public string Description { get; }
+        public bool IsExpired() => false; // the stand-in's mappings are permanent
     }
 
     public class NatDevice

@@ -344,10 +344,10 @@ namespace SelreRex
                         string[] stub = sublines.ToArray();
 
                         //put truncated string before the first possible whole command
-                        str = last_truncated_string + String.Join("\n", stub);
+                        str = lines.Length > 1 ? last_truncated_string + String.Join("\n", stub) : "";
 
                         //Store the ending string for next time
-                        last_truncated_string = term;
+                        last_truncated_string = lines.Length > 1 ? term : last_truncated_string + term;
                     }
                     else
                     {

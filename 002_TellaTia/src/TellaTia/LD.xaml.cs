@@ -106,7 +106,7 @@ namespace TellaTia
             DirectoryInfo diJS = new DirectoryInfo(localFolderJS);
             // Sort by time in descending order
 
-            foreach (FileSystemInfo aFile in diJS.GetFileSystemInfos().OrderByDescending(f => f.LastWriteTime))
+            foreach (FileSystemInfo aFile in (diJS.Exists ? diJS.GetFileSystemInfos() : new FileSystemInfo[0]).OrderByDescending(f => f.LastWriteTime))
             {
                 string origFn = aFile.FullName;
                 if (origFn.IndexOf(".js") == origFn.Length - 3)

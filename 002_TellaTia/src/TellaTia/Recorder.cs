@@ -348,7 +348,7 @@ namespace TellaTia
 
 		int GetTotalRecordedSeconds()
 		{
-			return (int)(((filestreams[0].Position - 512) / 256) / 2);
+			return (int)((((filestreams[0].CanSeek ? filestreams[0].Position : new FileInfo(filenames[0]).Length) - 512) / 256) / 2);
 		}
 		void FinalizeFiles(DateTime? creationDate)
 		{
@@ -433,13 +433,14 @@ namespace TellaTia
 							    {
 								byte[] buf;
 							    	buf = b.ReadBytes(16);
+								if (buf.Length < 16) break;
 
 								if (i == 0)
 								{
 									string asInString = System.Text.Encoding.ASCII.GetString(buf, 0, buf.Length); 
 							    		string magic = asInString.Substring(0, 5);
     
-							    		if (magic == "TELNERIX" && buf[5] == 1)
+							    		if ("TELNERIX".StartsWith(magic) && buf[5] == 1)
 									{
 										int plen = (int)buf[9] + (int)buf[8]*256 + (int)buf[7]*256*256 + (int)buf[6]*256*256*256;
 										if (plen > 0) v = (plen - 1 )* 32;
@@ -595,31 +596,31 @@ namespace TellaTia
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 1/7");
 
-			double[] edfeegr  = TelnerixEDF.ReadSingleSignal(folder + "\\EEG L.edf");
+			double[] edfeegr  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG L.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 2/7");
 
-			double[] edfeegl  = TelnerixEDF.ReadSingleSignal(folder + "\\EEG R.edf");
+			double[] edfeegl  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG R.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 3/7");
 			
-			double[] edfx     = TelnerixEDF.ReadSingleSignal(folder + "\\dX.edf");
+			double[] edfx     = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "dX.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 4/7");
 				
-			double[] edfy     = TelnerixEDF.ReadSingleSignal(folder + "\\dY.edf");
+			double[] edfy     = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "dY.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 5/7");
 				
-			double[] edfz      = TelnerixEDF.ReadSingleSignal(folder + "\\dZ.edf");		
+			double[] edfz      = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "dZ.edf"));		
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 6/7");		
 				
-			double[] edfNASALL = TelnerixEDF.ReadSingleSignal(folder + "\\NASAL L.edf");
+			double[] edfNASALL = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "NASAL L.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 7/7");
 
-			double[] edfNASALR = TelnerixEDF.ReadSingleSignal(folder + "\\NASAL R.edf");
+			double[] edfNASALR = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "NASAL R.edf"));
 			double[] edfNASALV = new double[edfNASALR.Length];
 
 			for (int i=0; i < edfeegr.Length; i++)
@@ -888,9 +889,9 @@ namespace TellaTia
                                                         Alert(Recorder.alert.Dongle, false);
                                         }
 
-                                        if (cmd.StartsWith("ACKBYTES")) if (AckReceived != null) AckReceived(null);
+                                        if (cmd.Contains("MODE_ACKBYTES")) if (AckReceived != null) AckReceived(null);
 
-                                        if (cmd.StartsWith("NACKBYTES")) if (NackReceived != null) NackReceived(null);
+                                        if (cmd.Contains("MODE_NACKBYTES")) if (NackReceived != null) NackReceived(null);
                                         
                                         if (cmd.StartsWith("_DONGLE_REMOVED"))
                                         {
@@ -1160,19 +1161,19 @@ namespace TellaTia
 			{
 				var dest = Path.Combine(savepathname, Path.GetFileName(orig));
 				File.Copy(orig, dest, true /*overwrite*/);
-				SelreRex.EDFSave.WriteEDFRecordingTime(dest, recordedSeconds);
+				if (dest.EndsWith(".edf")) SelreRex.EDFSave.WriteEDFRecordingTime(dest, recordedSeconds);
 			}
 
-			Directory.CreateDirectory(savepathname + "ext");
-			DirectoryInfo directory = new DirectoryInfo(savepathname + "ext");
+			Directory.CreateDirectory(Path.Combine(savepathname, "ext"));
+			DirectoryInfo directory = new DirectoryInfo(Path.Combine(savepathname, "ext"));
 			foreach (FileInfo file in directory.GetFiles()) file.Delete();
-			Directory.CreateDirectory(fromname + "\\ext");
-			var toJoin2 = Directory.GetFiles(fromname + "\\ext");
+			Directory.CreateDirectory(Path.Combine(fromname, "ext"));
+			var toJoin2 = Directory.GetFiles(Path.Combine(fromname, "ext"));
 			foreach (var orig in toJoin2)
 			{
-				var dest = Path.Combine(savepathname + "ext", Path.GetFileName(orig));
+				var dest = Path.Combine(savepathname, "ext", Path.GetFileName(orig));
 				File.Copy(orig, dest, true /*overwrite*/);
-				SelreRex.EDFSave.WriteEDFRecordingTime(dest, recordedSeconds);
+				if (dest.EndsWith(".edf")) SelreRex.EDFSave.WriteEDFRecordingTime(dest, recordedSeconds);
 			}
 		} 
 		
@@ -1241,25 +1242,25 @@ namespace TellaTia
 		void InitOutputFiles(string path, string patientid, DateTime creationDate)
 		{
 			this.filenames = new string[19];
-			this.filenames[0]  = path + "\\EEG L.edf";
-			this.filenames[1]  = path + "\\EEG R.edf";
-			this.filenames[2]  = path + "\\dX.edf";
-			this.filenames[3]  = path + "\\dY.edf";
-			this.filenames[4]  = path + "\\dZ.edf";
-			this.filenames[5]  = path + "\\OXY_R_AC.edf";
-			this.filenames[6]  = path + "\\OXY_R_DC.edf";
-			this.filenames[7]  = path + "\\OXY_IR_AC.edf";
-			this.filenames[8]  = path + "\\OXY_IR_DC.edf";
-			this.filenames[9]  = path + "\\OXY_DARK_AC.edf";
-			this.filenames[10] = path + "\\OXY_DARK_DC.edf";
-			this.filenames[11] = path + "\\LIGHT.edf";
-			this.filenames[12] = path + "\\NOISE.edf";
-			this.filenames[13] = path + "\\NASAL L.edf";
-			this.filenames[14] = path + "\\NASAL R.edf";
-			this.filenames[15] = path + "\\BATT.edf";
-			this.filenames[16] = path + "\\BODY TEMP.edf";
-			this.filenames[17] = path + "\\RSSI.edf";
-			this.filenames[18] = path + "\\NASAL V.edf";
+			this.filenames[0]  = Path.Combine(path, "EEG L.edf");
+			this.filenames[1]  = Path.Combine(path, "EEG R.edf");
+			this.filenames[2]  = Path.Combine(path, "dX.edf");
+			this.filenames[3]  = Path.Combine(path, "dY.edf");
+			this.filenames[4]  = Path.Combine(path, "dZ.edf");
+			this.filenames[5]  = Path.Combine(path, "OXY_R_AC.edf");
+			this.filenames[6]  = Path.Combine(path, "OXY_R_DC.edf");
+			this.filenames[7]  = Path.Combine(path, "OXY_IR_AC.edf");
+			this.filenames[8]  = Path.Combine(path, "OXY_IR_DC.edf");
+			this.filenames[9]  = Path.Combine(path, "OXY_DARK_AC.edf");
+			this.filenames[10] = Path.Combine(path, "OXY_DARK_DC.edf");
+			this.filenames[11] = Path.Combine(path, "LIGHT.edf");
+			this.filenames[12] = Path.Combine(path, "NOISE.edf");
+			this.filenames[13] = Path.Combine(path, "NASAL L.edf");
+			this.filenames[14] = Path.Combine(path, "NASAL R.edf");
+			this.filenames[15] = Path.Combine(path, "BATT.edf");
+			this.filenames[16] = Path.Combine(path, "BODY TEMP.edf");
+			this.filenames[17] = Path.Combine(path, "RSSI.edf");
+			this.filenames[18] = Path.Combine(path, "NASAL V.edf");
 			
 			this.filestreams  = new FileStream[19];
 			
