@@ -71,10 +71,10 @@ public class JaldeDexTests
     [Fact]
     public void CombFilterFindsTheHeartRateAcrossAStitchedJump()
     {
-        var r = HR.GetHRFromCombFilter(PulseTrain(2560, 60, 5000, jumpAt: 1300));
+        var r = JaldeDex.HR.GetHRFromCombFilter(PulseTrain(2560, 60, 5000, jumpAt: 1300));
         Assert.InRange(r.BPM, 57, 64);
         Assert.True(r.strength > 50);
-        var env = HR.GetHREnvelopeFromCombFilter(PulseTrain(2560 * 4, 75, 5000));
+        var env = JaldeDex.HR.GetHREnvelopeFromCombFilter(PulseTrain(2560 * 4, 75, 5000));
         Assert.All(env.BPM, b => Assert.InRange(b, 71, 80));
     }
 

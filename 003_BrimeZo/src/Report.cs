@@ -247,14 +247,14 @@ namespace BrimeZo
             d += " ['Epoch',  'Noise'],\n";
             double[] noise = new double[nEpochs];
             for (int i = 0; i < nEpochs - 1; i++)
+                noise[i] = sv.GetEpochNoise(i + 1);
+            noise = Misc.subtract(noise, Misc.minOfSegment(noise, 0, nEpochs - 2));
+            for (int i = 0; i < nEpochs - 1; i++)
             {
-                int epoch = i + 1;
-                noise[i] = sv.GetEpochNoise(epoch);
                 d += " [" + i + ", " + noise[i] + "]";
                 if (i < nEpochs - 1)
                     d += ", \n";
             }
-            noise = Misc.subtract(noise, Misc.minOfSegment(noise));
             d += " ]);\n";
             d += "var options3b = {\n";
             d += "title: 'Sound',\n";

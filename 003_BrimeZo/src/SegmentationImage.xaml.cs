@@ -9,13 +9,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using klib;
 using System.Windows.Threading;
 using System.Security.Policy;
 using System.Linq.Expressions;
 using System.Drawing.Imaging;
 using JaldeDex;
-using NumericsLib;
 
 
 namespace BrimeZo

@@ -1194,7 +1194,7 @@ namespace BrimeZo
                         }
                         else if (rown < 72)
                         {
-                            ann_grid[rown] = specres4[rown - 66];
+                            ann_grid[rown] = specres4[rown - 68];
                         }
                     }
                     ag = ann_grid;
@@ -1522,7 +1522,7 @@ namespace BrimeZo
             secspart = (d = secx);
             secepart = d + epochsize;
             date1 = acquisitiondatetime.AddSeconds(secx);
-            date2 = date1.AddSeconds(29);
+            date2 = date1.AddSeconds(epochsize - 1);
             string str = date1.ToString("T") + " - " + date2.ToString("T") + " -- " + secspart.ToString("0.0") + "s - " + secepart.ToString("0.0") + "s";
             foreach (Window w in Application.Current.Windows)
             {
@@ -1644,7 +1644,7 @@ namespace BrimeZo
                 }
                 else
                 {
-                    ms.sps = 256.0f * ss.dSamples.Length / GetMainSignal().dSamples.Length;
+                    ms.sps = GetMainSignal().sps * ss.dSamples.Length / GetMainSignal().dSamples.Length;
                 }
                 ms.color = color[i];
                 ms.cut_low = 0;
@@ -2324,7 +2324,7 @@ namespace BrimeZo
 
             else if (deviceType == "AIRMAX")
             {
-                myEDFSignal thenoise = GetEDFSignal("a_Mic");
+                myEDFSignal thenoise = GetEDFSignal("a_Noise");
                 int xs = (int)((epochn - 1) * epochsize * thenoise.sps);
                 int xe = (int)(xs + epochsize * thenoise.sps - 1);
                 float[] all_noise = thenoise.dSamples;
@@ -2851,7 +2851,7 @@ namespace BrimeZo
             if (x2 == x1 + 1)
                 x2 = x1;
 
-            var ui = new InputDialog("Marker label:", lastMarkerLabel);
+            var ui = new TellaTia.InputDialogSample("Marker label:", lastMarkerLabel);
             if (ui.ShowDialog() == true)
             {
                 Marker m = new Marker();

@@ -32,6 +32,16 @@ namespace BrimeZo
             SizeChanged += SpectrogramViewer_SizeChanged;
             xHeadButton.Click += XHeadButton_Click;
             xHypButton.Click += XHypButton_Click;
+            xHeadSC7A20.Click += ShowHeadPosition_SC7A20_Click;
+            xHeadLIS12DW.Click += ShowHeadPosition_LIS12DW_Click;
+            xCursorButton.Click += XCursor_Click;
+            xPatchButton.Click += XPatch_Click;
+            xSegmentsButton.Click += XSegments_Click;
+            xXrayButton.Click += XXrayButton_Click;
+            xSizeButton.Click += XSizeButton_Click;
+            xLightButton.Click += XLightButton_Click;
+            xHRButton.Click += XHRButton_Click;
+            xSpO2Button.Click += XSpO2Button_Click;
 
             MouseDown += SpectrogramViewer_MouseDown;
             MouseMove += SpectrogramViewer_MouseMove;

@@ -1,5 +1,5 @@
 // Stand-in for the "EDF" C# reader library (not served here): EDFFile.readFile, Header.Signals, DataRecords and
-// retrieveSignalSampleValues, the members JaldeDex.TelnerixEDF calls. It reads real EDF files (16-bit samples).
+// retrieveSignalSampleValues, the members JaldeDex.TelnerixEDF and the viewer call. It reads real EDF files (16-bit samples).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +11,7 @@ namespace EDF
 {
     public class EDFSignal
     {
+        public string Label;
         public double PhysicalMinimum, PhysicalMaximum, DigitalMinimum, DigitalMaximum;
         public int NumberOfSamplesPerDataRecord;
         internal int Index;
@@ -19,6 +20,8 @@ namespace EDF
     public class EDFHeader
     {
         public int NumberOfBytes, NumberOfDataRecords;
+        public double DurationOfDataRecord;
+        public DateTime StartDateTime;
         public List<EDFSignal> Signals = new List<EDFSignal>();
     }
 
@@ -36,11 +39,12 @@ namespace EDF
             double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
             var h = new EDFHeader();
-            Field(8 + 80 + 80 + 8 + 8);
+            Field(8 + 80 + 80);
+            DateTime.TryParseExact(Field(8) + Field(8), "dd.MM.yyHH.mm.ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out h.StartDateTime);
             h.NumberOfBytes = (int)Num(Field(8));
             Field(44);
             h.NumberOfDataRecords = (int)Num(Field(8));
-            Field(8);
+            h.DurationOfDataRecord = Num(Field(8));
             int ns = (int)Num(Field(4));
             var cols = new string[10][];
             int[] widths = { 16, 80, 8, 8, 8, 8, 8, 80, 8, 32 };
@@ -53,6 +57,7 @@ namespace EDF
                 h.Signals.Add(new EDFSignal
                 {
                     Index = s,
+                    Label = cols[0][s],
                     PhysicalMinimum = Num(cols[3][s]), PhysicalMaximum = Num(cols[4][s]),
                     DigitalMinimum = Num(cols[5][s]), DigitalMaximum = Num(cols[6][s]),
                     NumberOfSamplesPerDataRecord = (int)Num(cols[8][s])

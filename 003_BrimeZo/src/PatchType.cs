@@ -1,0 +1,4 @@
+namespace BrimeZo
+{
+    public enum PatchType { Spindle, NonSpindle }
+}
