@@ -23,9 +23,14 @@ namespace BrimeZo
 
         public void OpenFolder(string folder)
         {
+            MyProgress progress = new MyProgress { Owner = this };
+            progress.Show();
+            progress.SetLabel("Reading " + folder);
+            Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
             SimpleViewer sv = new SimpleViewer();
             sv.path = folder;
             sv.signals = RecordingFolder.ReadSignals(folder, out sv.acquisitiondatetime);
+            progress.Close();
             sv.deviceType = RecordingFolder.DeviceType(sv.signals);
             sv.total_signal_samples = sv.GetMainSignal().dSamples.Length;
 

@@ -100,6 +100,7 @@ namespace BrimeZo
             LayoutUpdated += SimpleViewer_LayoutUpdated;
 
             Loaded += SimpleViewer_Loaded;
+            FeaturesScrollView.PreviewMouseWheel += FeaturesScrollView_PreviewMouseWheel;
             trackManager.TrackDoubleClick += TrackManager_TrackDoubleClick;
             trackManager.TrackPropertiesButtonClick += TrackManager_TrackPropertiesButtonClick;
             trackManager.TracksResized += TrackManager_TracksResized;
