@@ -103,6 +103,7 @@ namespace BrimeZo
         private void Next_Click(object sender, RoutedEventArgs e) => Current?.SetXpos(Current.secx + Current.epochsize);
         private void Previous_Click(object sender, RoutedEventArgs e) => Current?.SetXpos(System.Math.Max(0, Current.secx - Current.epochsize));
         private void Snap_Click(object sender, RoutedEventArgs e) => Current?.SnaptoEpoch(30);
+        private void SelectEpoch_Click(object sender, RoutedEventArgs e) => Current?.selectVisibleRange();
 
         void Score(int stage)
         {
@@ -122,6 +123,7 @@ namespace BrimeZo
 
         private void AddMarkerTrack_Click(object sender, RoutedEventArgs e) => Current?.AddMarkerTrack();
         private void RemoveMarkerTrack_Click(object sender, RoutedEventArgs e) => Current?.RemoveMarkerTrack(Current.GetActiveMarkerTrackIndex());
+        private void NextMarkerTrack_Click(object sender, RoutedEventArgs e) => Current?.markerTrackStack.SetNextActive();
         private void AddMarker_Click(object sender, RoutedEventArgs e) => Current?.AddMarkerFromSelection(Colors.Orange);
         private void DeleteMarker_Click(object sender, RoutedEventArgs e) => Current?.DeleteSelectedMarker();
         private void Preset_Click(object sender, RoutedEventArgs e) => Current?.CreateTracks((string)((FrameworkElement)sender).Tag);
