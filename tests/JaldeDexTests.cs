@@ -101,6 +101,17 @@ public class JaldeDexTests
     }
 
     [Fact]
+    public void HeadTurnedOnceShowsOneChangeAndNoneAtTheEnd()
+    {
+        int n = fs * 40, turn = fs * 20;
+        var dy = Enumerable.Range(0, n).Select(i => i < turn ? 0.0 : 4).ToArray();
+        var dz = Enumerable.Range(0, n).Select(i => i < turn ? 4.0 : 0).ToArray();
+        var changes = XYZ.GetBodyMovements(new double[n], dy, dz).BodyPositionChanges;
+        Assert.Equal(90, changes.Max(), 3);
+        Assert.All(changes.Skip(21), c => Assert.Equal(0, c, 3));
+    }
+
+    [Fact]
     public void EdfWrittenBySelreRexReadsBack()
     {
         var file = Path.GetTempFileName();
@@ -148,6 +159,15 @@ public class JaldeDexTests
         Assert.True(Rms(FilterBuilder.ProcessZeroPhase(FilterBuilder.LPF_8(), Sine(n, 40)), fs, n - fs) < 0.02);
         Assert.InRange(Rms(FilterBuilder.ProcessZeroPhase(FilterBuilder.HPF_0_2(), Misc.add(Sine(n, 5), Enumerable.Repeat(100.0, n).ToArray())), fs, n - fs), 0.68, 0.75);
         Assert.Empty(FilterBuilder.ProcessZeroPhase(bp, new double[0]));
+    }
+
+    [Fact]
+    public void BandPassGainAtItsCentreIsOne()
+    {
+        double centre = Math.Atan(Math.Sqrt(Math.Tan(Math.PI * 0.5 / fs) * Math.Tan(Math.PI * 30 / fs))) * fs / Math.PI;
+        int n = fs * 60;
+        var y = FilterBuilder.Process(FilterBuilder.BPF_0_5to30_0(), Sine(n, centre));
+        Assert.InRange(Rms(y, fs * 20, n) * Math.Sqrt(2), 0.995, 1.005);
     }
 
     [Fact]

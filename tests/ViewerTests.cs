@@ -105,6 +105,9 @@ public class ViewerTests
         Assert.Empty(ApneaDetection.Detect(airflow, sps, new[] { still }, 12, settings));
         settings = new ApneaDetectorSettings { Threshold = 5 };
         Assert.Empty(ApneaDetection.Detect(airflow, sps, new[] { still }, 12, settings));
+        var zeroStep = System.Threading.Tasks.Task.Run(() => ApneaDetection.Detect(airflow, sps, new[] { still }, 12, new ApneaDetectorSettings { StepSeconds = 0 }));
+        Assert.True(zeroStep.Wait(10000), "a step of 0 never ends");
+        Assert.Empty(zeroStep.Result);
     }
 
     [Fact]

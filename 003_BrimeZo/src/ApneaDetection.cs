@@ -24,7 +24,7 @@ namespace BrimeZo
             int win = (int)(s.WinSeconds * sps);
             var starts = new List<double>();
             var envelope = new List<double>();
-            for (double t = 0; (int)(t * sps) + win <= band.Length; t += s.StepSeconds)
+            for (double t = 0; s.StepSeconds > 0 && (int)(t * sps) + win <= band.Length; t += s.StepSeconds)
             {
                 starts.Add(t);
                 envelope.Add(Misc.GetSignalHeight(band, (int)(t * sps), (int)(t * sps) + win - 1));
@@ -59,8 +59,11 @@ namespace BrimeZo
             int a = (int)(start * accelSps), b = (int)((start + seconds) * accelSps);
             foreach (float[] axis in accel)
             {
-                var seg = axis.Skip(a).Take(b - a);
-                if (seg.Any() && seg.Max() - seg.Min() > threshold)
+                int end = Math.Min(b, axis.Length);
+                if (end <= a)
+                    continue;
+                var seg = new ArraySegment<float>(axis, a, end - a);
+                if (seg.Max() - seg.Min() > threshold)
                     return true;
             }
             return false;

@@ -32,12 +32,18 @@ namespace BrimeZo
             sv.signals = RecordingFolder.ReadSignals(folder, out sv.acquisitiondatetime);
             progress.Close();
             sv.deviceType = RecordingFolder.DeviceType(sv.signals);
+            if (sv.GetMainSignal() == null)
+            {
+                MessageBox.Show(folder + " holds no recording (no EEG L or a_T1 signal).", "Open recording");
+                return;
+            }
             sv.total_signal_samples = sv.GetMainSignal().dSamples.Length;
 
             ClosableTab tab = new ClosableTab { Title = Path.GetFileName(folder), Content = sv };
             tab.Closing += o => tabs.Items.Remove(o);
             tabs.Items.Add(tab);
             tabs.SelectedItem = tab;
+            tabs.UpdateLayout();
 
             sv.InitHypnogram();
             if (sv.deviceType == "AIRMAX")
@@ -45,6 +51,7 @@ namespace BrimeZo
             else
                 sv.CreateXRay(Signal(sv, "EEG L"), Signal(sv, "EEG R"), null, null, folder);
             sv.CreateTracks(sv.deviceType == "AIRMAX" ? "AIRMAX" : "BASIC");
+            sv.CreateHeadPosEnvelope();
         }
 
         static double[] Signal(SimpleViewer sv, string name)
@@ -83,6 +90,7 @@ namespace BrimeZo
             sv.SetHypnogram(sf.hypnogram);
             sv.SetLights(sf.lights_out, sf.lights_on);
             sv.SetXpos((sf.epochn - 1) * 30);
+            sv.InvalidateChannels();
         }
 
         private void HtmlReport_Click(object sender, RoutedEventArgs e)
@@ -100,9 +108,9 @@ namespace BrimeZo
 
         private void Exit_Click(object sender, RoutedEventArgs e) => Close();
 
-        private void Next_Click(object sender, RoutedEventArgs e) => Current?.SetXpos(Current.secx + Current.epochsize);
-        private void Previous_Click(object sender, RoutedEventArgs e) => Current?.SetXpos(System.Math.Max(0, Current.secx - Current.epochsize));
-        private void Snap_Click(object sender, RoutedEventArgs e) => Current?.SnaptoEpoch(30);
+        private void Next_Click(object sender, RoutedEventArgs e) { Current?.SetXpos(Current.secx + Current.epochsize); Current?.InvalidateChannels(); }
+        private void Previous_Click(object sender, RoutedEventArgs e) { Current?.SetXpos(System.Math.Max(0, Current.secx - Current.epochsize)); Current?.InvalidateChannels(); }
+        private void Snap_Click(object sender, RoutedEventArgs e) { Current?.SnaptoEpoch(30); Current?.InvalidateChannels(); }
         private void SelectEpoch_Click(object sender, RoutedEventArgs e) => Current?.selectVisibleRange();
 
         void Score(int stage)
@@ -155,7 +163,7 @@ namespace BrimeZo
 
         private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (Current == null || e.OriginalSource is System.Windows.Controls.TextBox) return;
+            if ((Current == null && e.Key != Key.O) || e.OriginalSource is System.Windows.Controls.TextBox) return;
             switch (e.Key)
             {
                 case Key.Right: Next_Click(null, null); break;

@@ -2862,6 +2862,7 @@ namespace BrimeZo
                 m.label = ui.Answer;
                 lastMarkerLabel = ui.Answer;
                 ShowMarkerTrackRow();
+                markerTrackStack.EnsureAtLeastOne();
                 markerTrackStack.AddMarker(m, trackIndex);
                 markerTrackStack.RefreshOverview(GetTotEpochs(30), -2);
                 trackManager.EnsureAllTracksVisible();

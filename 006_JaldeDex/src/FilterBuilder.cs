@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Numerics;
 using NWaves.Filters.Base;
 using Butter = NWaves.Filters.Butterworth;
 
@@ -12,7 +13,17 @@ namespace JaldeDex
         const int order = 2;
 
         static FilterWeights Weights(TransferFunction tf) => new FilterWeights { b = tf.Numerator, a = tf.Denominator };
-        static FilterWeights BPF(double f1, double f2) => Weights(new Butter.BandPassFilter(f1 / fs, f2 / fs, order).Tf);
+        static FilterWeights BPF(double f1, double f2)
+        {
+            var fw = Weights(new Butter.BandPassFilter(f1 / fs, f2 / fs, order).Tf);
+            // NWaves' numerator comes out high: scale it to gain 1 at the centre, the geometric mean of the prewarped edges
+            double w = 2 * Math.Atan(Math.Sqrt(Math.Tan(Math.PI * f1 / fs) * Math.Tan(Math.PI * f2 / fs)));
+            double gain = Gain(fw.b, w) / Gain(fw.a, w);
+            fw.b = fw.b.Select(v => v / gain).ToArray();
+            return fw;
+        }
+
+        static double Gain(double[] c, double w) => Complex.Abs(c.Select((v, k) => v * Complex.Exp(new Complex(0, -w * k))).Aggregate(Complex.Zero, (s, v) => s + v));
         static FilterWeights BSF(double f1, double f2) => Weights(new Butter.BandStopFilter(f1 / fs, f2 / fs, order).Tf);
         static FilterWeights LPF(double f) => Weights(new Butter.LowPassFilter(f / fs, order).Tf);
         static FilterWeights HPF(double f) => Weights(new Butter.HighPassFilter(f / fs, order).Tf);

@@ -98,7 +98,7 @@ namespace JaldeDex
             }
 
             o.BodyPositionChanges = new double[nstep];
-            for (int i = 0; i < head_top_angle.Length - 2; i++)
+            for (int i = 0; i < miter - 2; i++)
             {
                 double[] ad = { Math.Abs(head_top_angle[i] - head_top_angle[i + 1]), Math.Abs(head_top_angle[i] - head_top_angle[i + 2]), Math.Abs(head_side_angle[i] - head_side_angle[i + 1]), Math.Abs(head_side_angle[i] - head_side_angle[i + 2]) };
                 o.BodyPositionChanges[i] = ad.Max();
