@@ -113,11 +113,22 @@ public class RecorderTests
         return p;
     }
 
-    static string Convert(byte[] dump)
+    static readonly byte[] Packets = Enumerable.Range(0, 2560).SelectMany(SdPacket).ToArray();
+
+    static byte[] WithHeader(byte[] packets)
+    {
+        var header = new byte[512];
+        Encoding.ASCII.GetBytes("TELNE").CopyTo(header, 0);
+        header[5] = 1;
+        header[9] = 41; // 41 blocks of 512 bytes with this one: 1280 packets
+        return header.Concat(packets).ToArray();
+    }
+
+    static string Convert(byte[] dump, Recorder rec = null)
     {
         string src = Path.Combine(NewFolder(), "card.dat"), dest = NewFolder();
         File.WriteAllBytes(src, dump);
-        var rec = new Recorder(true);
+        rec = rec ?? new Recorder(true);
         var done = new ManualResetEventSlim();
         rec.SDConversionProgress += p => { if ((double)p == 100.0) done.Set(); };
         rec.ConvertSDFile(src, dest, new DateTime(2026, 1, 2));
@@ -128,22 +139,77 @@ public class RecorderTests
     [Fact]
     public void SdCardDumpConvertsUpToItsHeaderLengthOrToTheEndOfTheFile()
     {
-        var packets = Enumerable.Range(0, 2560).SelectMany(SdPacket).ToArray();
-
-        string plain = Convert(packets);
+        string plain = Convert(Packets);
         var edf = new EDF.EDFFile();
         edf.readFile(Path.Combine(plain, "EEG R.edf"));
         Assert.Equal(10, edf.Header.NumberOfDataRecords);
         Assert.All(edf.retrieveSignalSampleValues(edf.Header.Signals[0]), v => Assert.Equal(256 * 988.0 / 16384, v, 3));
         Assert.Equal(new DateTime(2026, 1, 2), File.GetLastWriteTime(Path.Combine(plain, "EEG R.edf")));
 
-        var header = new byte[512];
-        Encoding.ASCII.GetBytes("TELNE").CopyTo(header, 0);
-        header[5] = 1;
-        header[9] = 41; // 41 blocks of 512 bytes with this one: 1280 packets
-        string withHeader = Convert(header.Concat(packets).ToArray());
+        string withHeader = Convert(WithHeader(Packets));
         edf.readFile(Path.Combine(withHeader, "EEG R.edf"));
         Assert.Equal(5, edf.Header.NumberOfDataRecords);
+    }
+
+    [Fact]
+    public void ConversionAfterARecordingWhileTheStreamGoesOn()
+    {
+        var rec = Dial();
+        rec.StartRecording(NewFolder(), "P1");
+        WaitFor(() => rec.totalsamples >= 600);
+        rec.StopRecording();
+        var edf = new EDF.EDFFile();
+        edf.readFile(Path.Combine(Convert(WithHeader(Packets), rec), "EEG R.edf"));
+        Assert.Equal(5, edf.Header.NumberOfDataRecords);
+        Assert.All(edf.retrieveSignalSampleValues(edf.Header.Signals[0]), v => Assert.Equal(256 * 988.0 / 16384, v, 3));
+        rec.StopListener();
+    }
+
+    [Fact]
+    public void SdRecordingIdlesTheHeadbandAndIsGivenASlot()
+    {
+        var rec = Dial();
+        string slot = null;
+        var beginAcked = new ManualResetEventSlim();
+        rec.ReceivedSlotN += o =>
+        {
+            slot = (string)o;
+            rec.AckReceived += a => beginAcked.Set();
+            rec.AcceptSlotN(true);
+        };
+        try
+        {
+            rec.StartSDRecording();
+            WaitFor(() => slot != null, 15000);
+            Assert.Matches("^[0-9]{2}$", slot);
+            Assert.True(beginAcked.Wait(5000));
+        }
+        finally
+        {
+            long before = rec.totalsamples;
+            rec.rmc.IdleMode_StartRFAcquisition();
+            WaitFor(() => rec.totalsamples > before + 256);
+            rec.StopListener();
+        }
+    }
+
+    [Fact]
+    public void TypedPathMistakesAreAnsweredAndTheHostReadsOn()
+    {
+        string missing = Path.Combine(NewFolder(), "missing");
+        TextReader stdin = Console.In;
+        TextWriter stdout = Console.Out;
+        var output = new StringWriter();
+        Console.SetIn(new StringReader("record " + missing + " P1\nconvert " + missing + ".dat " + NewFolder() + "\nquit\n"));
+        Console.SetOut(output);
+        try { TellaTiaAsm::TellaTia.Program.Main(new string[0]); }
+        finally
+        {
+            Console.SetIn(stdin);
+            Console.SetOut(stdout);
+        }
+        Assert.Contains("record: no folder " + missing, output.ToString());
+        Assert.Contains("convert: no file " + missing + ".dat", output.ToString());
     }
 }
 

@@ -3,6 +3,9 @@
 // a radio report about 256 times a second: a counter 0..251, a slow wave in the EEG bytes and its hardware ticks.
 // Report layout (41 bytes): [0] 0x01 radio packet or 0x00 register reply, [1..29] radio payload, [30] rssi,
 // [31] dongle version, [33..40] ticks of 0.0106667 ms, big-endian.
+// The headband goes idle on the live command GOTOIDLE (its reports stop, reads time out) and is live again on the
+// packet STARTRFACQUISITION. It answers GETFREESLOT with 00 00 and its card's next free slot as two ASCII digits;
+// BEGINSDRECORD takes that slot.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,12 +29,15 @@ namespace MonoLibUsb
         internal readonly Stopwatch clock = Stopwatch.StartNew();
         internal long sent;
         internal int counter;
-        internal byte liveId, liveLen;
+        internal byte liveId, liveLen, liveCmd;
+        internal bool idle;
+        internal int freeSlot, offeredSlot;
     }
 
     public static class MonoUsbApi
     {
         const byte REG_RD = 0x01, REG_WR = 0x02, SENDPACKET = 0x39, SEND_LIVE = 0x42, SEND_LIVE_CANCEL = 0x47;
+        const byte LIVECMD_GOTOIDLE = 0x00, IDLECMD_STARTRFACQUISITION = 0x00, IDLECMD_GETFREESLOT = 0x04, IDLECMD_BEGINSDRECORD = 0x05;
 
         /// <summary>The version byte the dongle reports (6 is the OEM dongle).</summary>
         public static byte DongleVersion = 0xFF;
@@ -60,6 +66,11 @@ namespace MonoLibUsb
             byte[] report;
             lock (d.replies)
                 report = d.replies.Count > 0 ? d.replies.Dequeue() : null;
+            if (report == null && d.idle)
+            {
+                Thread.Sleep(Math.Min(timeout, 20));
+                return -7;
+            }
             if (report == null)
             {
                 long due = (long)(d.sent * 1000 / 256.0);
@@ -86,18 +97,33 @@ namespace MonoLibUsb
                     case REG_WR:
                         d.registers[cmd[1]] = (ushort)(cmd[2] << 8 | cmd[3]);
                         break;
-                    case SENDPACKET: // the headband acknowledges with the payload it received
+                    case SENDPACKET: // the headband acknowledges with the payload it received, or its slot reply
+                        var reply = new byte[cmd[2]];
+                        Array.Copy(cmd, 3, reply, 0, Math.Min(reply.Length, 26));
+                        if (d.idle && reply.Length > 0 && reply[0] == IDLECMD_GETFREESLOT)
+                        {
+                            d.offeredSlot = d.freeSlot;
+                            reply = new byte[] { 0x00, 0x00, (byte)('0' + d.freeSlot / 10 % 10), (byte)('0' + d.freeSlot % 10) };
+                        }
+                        else if (d.idle && reply.Length > 0 && reply[0] == IDLECMD_BEGINSDRECORD)
+                            d.freeSlot = d.offeredSlot + 1;
+                        else if (d.idle && reply.Length > 0 && reply[0] == IDLECMD_STARTRFACQUISITION)
+                        {
+                            d.idle = false;
+                            d.sent = (long)(d.clock.ElapsedMilliseconds * 256 / 1000.0);
+                        }
                         var ack = new byte[41];
                         ack[0] = 0x01;
                         ack[1] = 0xFD;
-                        ack[2] = (byte)(cmd[2] + 1);
+                        ack[2] = (byte)(reply.Length + 1);
                         ack[3] = cmd[1];
-                        Array.Copy(cmd, 3, ack, 4, Math.Min((int)cmd[2], 26));
+                        Array.Copy(reply, 0, ack, 4, Math.Min(reply.Length, 26));
                         d.replies.Enqueue(ack);
                         break;
                     case SEND_LIVE:
                         d.liveId = cmd[1];
                         d.liveLen = cmd[2];
+                        d.liveCmd = cmd[3];
                         break;
                     case SEND_LIVE_CANCEL:
                         d.liveId = 0;
@@ -122,6 +148,7 @@ namespace MonoLibUsb
                     r[1 + 13] = (byte)(d.liveId & 0x3F);
                     r[1 + 28] = (byte)(0x40 | d.liveLen);
                     d.liveId = 0;
+                    d.idle = d.liveCmd == LIVECMD_GOTOIDLE;
                 }
             r[30] = 200;
             r[31] = DongleVersion;

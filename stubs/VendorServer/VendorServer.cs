@@ -49,4 +49,11 @@ public class VendorServer : IDisposable
     }
 
     public void Dispose() => listener.Close();
+
+    /// <summary>Serves on the port given until standard input closes.</summary>
+    public static void Main(string[] args)
+    {
+        using (new VendorServer(int.Parse(args[0])))
+            Console.In.ReadToEnd();
+    }
 }

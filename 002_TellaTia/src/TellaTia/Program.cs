@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using SelreRex;
 
 namespace TellaTia
@@ -8,10 +9,12 @@ namespace TellaTia
     /// <summary>The recorder's command-line host: prints the recorder's events and runs one typed command a line.</summary>
     public static class Program
     {
+        static LDUISettings ldUISettings; // the LD window's fields at its last OK
+
         [STAThread]
         public static void Main(string[] args)
         {
-            Recorder rec = new Recorder(true);
+            Recorder rec = new Recorder();
             List<int> remEpochs = new List<int>();
             Dictionary<Recorder.alert, bool> alerts = new Dictionary<Recorder.alert, bool>();
 
@@ -46,6 +49,7 @@ namespace TellaTia
             rec.RemoteWebcamEntry += s => Console.WriteLine("webcam " + s);
             rec.RemoteWebcamResolutionEntry += s => Console.WriteLine("resolution " + s);
             rec.newVideoFrame += jpg => Console.WriteLine("frame " + jpg.Length + " bytes");
+            rec.PortTestResult += (port, open) => Console.WriteLine("port " + port + (open ? " open" : " closed"));
             RetriableMessage.CallBack reply = (ack, bytes, dbg) => Console.WriteLine((ack ? "acknowledged: " : "not acknowledged: ") + dbg);
 
             string line;
@@ -59,11 +63,22 @@ namespace TellaTia
                     {
                         case "dial": rec.DialIP(a[1], int.Parse(a[2])); break;
                         case "local": rec.DialLocalIP(); break;
-                        case "listen": rec.StartListener(int.Parse(a[1]), new[] { int.Parse(a[1]) }, false); break;
-                        case "record": rec.StartRecording(a[1], a.Length > 2 ? a[2] : ""); break;
+                        case "listen": rec.StartListener(int.Parse(a[1]), new[] { int.Parse(a[1]) }, a.Length > 2 && a[2] == "nat"); break;
+                        case "ports": rec.Listener_TestPorts(); break;
+                        case "ip": Console.WriteLine("local " + rec.GetLocalIP() + ", global " + rec.GetGlobalIP()); break;
+                        case "record":
+                            // StartRecording marks the recorder as recording before it opens the files
+                            if (!Directory.Exists(a[1])) Console.WriteLine("record: no folder " + a[1]);
+                            else rec.StartRecording(a[1], a.Length > 2 ? a[2] : "");
+                            break;
                         case "stop": rec.StopRecording(); Console.WriteLine("stopped, " + rec.totalsamples + " samples"); break;
                         case "copy": rec.SaveCopy(a[1]); break;
-                        case "convert": rec.ConvertSDFile(a[1], a[2], DateTime.Now); break;
+                        case "convert":
+                            // the conversion writes through the recording's buffers and files, on a thread of its own
+                            if (rec.recording) Console.WriteLine("convert: a recording is running; stop it first");
+                            else if (!File.Exists(a[1]) || !Directory.Exists(a[2])) Console.WriteLine("convert: no file " + a[1] + " or no folder " + a[2]);
+                            else rec.ConvertSDFile(a[1], a[2], DateTime.Now);
+                            break;
                         case "sdrecord": rec.StartSDRecording(); break;
                         case "replay": rec.ReadFile(a[1]); break;
                         case "markers": Console.WriteLine(rec.WriteMarkers_LD(remEpochs, a[1]) + " markers"); break;
@@ -85,6 +100,10 @@ namespace TellaTia
                 {
                     Console.WriteLine("usage: see README");
                 }
+                catch (IOException e) // a file typed wrong, or WPF missing (markers, realtime)
+                {
+                    Console.WriteLine(a[0] + ": " + e.Message);
+                }
             }
             rec.StopRecording();
         }
@@ -93,6 +112,7 @@ namespace TellaTia
         static void RealTime(Recorder rec, RetriableMessage.CallBack reply)
         {
             LD ld = new LD();
+            ld.SetUISettings(ldUISettings);
             ld.TestStim += o =>
             {
                 UCStimulate uc = (UCStimulate)o;
@@ -100,7 +120,10 @@ namespace TellaTia
                 rec.rmc.LiveMode_FlashLEDS(uc.r, uc.g, uc.b, uc.r, uc.g, uc.b, uc.pwm1, uc.pwm2, uc.ontime, uc.offtime, uc.reps, uc.vibrate, uc.alternateEyes, reply);
             };
             if (ld.ShowDialog() == true)
+            {
+                ldUISettings = ld.GetUISettings();
                 Console.WriteLine(rec.StartRealTimeMode(ld.GetSettings()) ? "REM detection on" : "no REM reference peaks");
+            }
         }
     }
 }

@@ -389,6 +389,7 @@ namespace TellaTia
 		public void ConvertSDFile(string src, string dest, DateTime creationDate)
 		{
 			sd_conversion_in_progress = true;
+			this.pos = 0;
 			new System.Threading.Thread(new ThreadStart(
 				delegate
 				{
@@ -941,7 +942,8 @@ namespace TellaTia
 									if (packettype >= 1 && packettype <= 11 && ddd.Length == TALRAZO_PACKET_LENGTH)
 									{
 										okPacket = true;
-										ProcessDataPacket(ddd, true);
+										if (!sd_conversion_in_progress)
+											ProcessDataPacket(ddd, true);
 									}
 								}
 								else
