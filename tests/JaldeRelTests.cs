@@ -18,14 +18,14 @@ public class JaldeRelTests
     }
 
     // a pulse train at 50 Hz made by repeating one beat of PpgProcessor's own template (46 samples: 65.2 bpm)
-    static string WriteRecording(int packets, int cutBytes = 0, int skipPacket = -1)
+    static string WriteRecording(int packets, int cutBytes = 0, int skipPacket = -1, long start = 1700000000L)
     {
         var kbase = (double[])typeof(PpgProcessor).GetField("KBase", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         var beat = kbase.Skip(10).Take(46).ToArray();
         var file = Path.GetTempFileName();
         using (var bw = new BinaryWriter(File.Create(file)))
         {
-            bw.Write(1); bw.Write(1700000000L); bw.Write(60);
+            bw.Write(1); bw.Write(start); bw.Write(60);
             bw.Write(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 1, 2, 3, 4 });
             bw.Write(28);
             int k = 0;
@@ -56,6 +56,7 @@ public class JaldeRelTests
         var output = Run(new[] { file }, out int code);
         Assert.Equal(0, code);
         Assert.Contains("DEADBEEF01020304", output);
+        Assert.Contains("recording start 2023-11-14 23:13:20 (UTC+1)", output);
         Assert.Contains("packets lost: 1", output);
         int beats = int.Parse(output.Split(new[] { "beats: " }, StringSplitOptions.None)[1].Split('\n')[0]);
         Assert.InRange(beats, 125, 134);
@@ -67,6 +68,9 @@ public class JaldeRelTests
     public void MainReportsCutShortFileAndUsage()
     {
         var output = Run(new[] { WriteRecording(50, cutBytes: 10) }, out int code);
+        Assert.NotEqual(0, code);
+        Assert.Contains("cannot read", output);
+        output = Run(new[] { WriteRecording(50, start: long.MaxValue) }, out code);
         Assert.NotEqual(0, code);
         Assert.Contains("cannot read", output);
         output = Run(new string[0], out code);
@@ -85,6 +89,16 @@ public class PpgProcessorTests
         Assert.Empty(r.PeakLocs);
         Assert.All(r.BpmFull, v => Assert.True(double.IsNaN(v)));
         Assert.All(r.Spo2Full, v => Assert.True(double.IsNaN(v)));
+    }
+
+    [Fact]
+    public void SmoothOfWidthFourAveragesThreeSamples()
+    {
+        var smooth = typeof(PpgProcessor).GetMethod("Smooth", BindingFlags.NonPublic | BindingFlags.Static);
+        var impulse = new double[11];
+        impulse[5] = 3;
+        var o = (double[])smooth.Invoke(null, new object[] { impulse, 4 });
+        Assert.Equal(new double[] { 0, 0, 0, 0, 1, 1, 1, 0, 0, 0, 0 }, o);
     }
 
     [Fact]

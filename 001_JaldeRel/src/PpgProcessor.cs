@@ -119,12 +119,12 @@ public static class PpgProcessor
         return o;
     }
 
-    // --- MATLAB: smooth (width 4, centre aligned) ---------------------------
+    // --- MATLAB: smooth (width 4, centre aligned; an even width spans one less) ---
     private static double[] Smooth(double[] x, int w)
     {
         int n = x.Length;
         var o = new double[n];
-        int half = w / 2;
+        int half = (w - 1) / 2;
         for (int i = 0; i < n; i++)
         {
             int lo = Math.Max(0, i - half);
@@ -297,7 +297,7 @@ public static class PpgProcessor
             double numer = numCross[i] - xSum[i] * tSum / tLen;
             double z = numer / denom[i];
             double absZ = Math.Abs(z);
-            if (!(absZ - 1.0 <= Math.Sqrt(double.Epsilon))) continue;
+            if (!(absZ - 1.0 <= Math.Sqrt(Math.Pow(2, -52)))) continue;
             result[i] = z;
         }
         return result;

@@ -36,6 +36,7 @@ namespace SweatRemover
 
         public static void DebugCookies()
         {
+            if (_cookieContainer == null) return;
             var cookies = _cookieContainer.GetCookies(new Uri("http://devicevendor.example"));
             foreach (Cookie cookie in cookies)
             {

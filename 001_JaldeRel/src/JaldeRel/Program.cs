@@ -169,12 +169,12 @@ namespace JaldeRel
             }
             ReadResult rec;
             try { rec = Read(args[0]); }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException || e is ArgumentOutOfRangeException)
             {
                 Log.Error($"cannot read {args[0]}: {e.Message}");
                 return 2;
             }
-            Log.Info($"device {rec.DeviceID}, recording start {rec.RecordingStart:yyyy-MM-dd HH:mm:ss} (UTC{rec.TzOffsetMinutes / 60.0:+0.##;-0.##;+0})");
+            Log.Info($"device {rec.DeviceID}, recording start {rec.RecordingStart.AddMinutes(rec.TzOffsetMinutes):yyyy-MM-dd HH:mm:ss} (UTC{rec.TzOffsetMinutes / 60.0:+0.##;-0.##;+0})");
             Log.Info($"packets: {rec.PacketCount}");
             if (rec.PacketLoss.Count > 0)
                 Log.Warn($"packets lost: {rec.PacketLoss.Count}");
