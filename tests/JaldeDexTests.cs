@@ -115,7 +115,12 @@ public class JaldeDexTests
     public void EdfWrittenBySelreRexReadsBack()
     {
         var file = Path.GetTempFileName();
-        SelreRex.EDFSave.CreateEDF(file, 0, 65535, "EEG L", "uV", -100, 100, "patient", new DateTime(2026, 1, 2, 3, 4, 5));
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+        try { SelreRex.EDFSave.CreateEDF(file, 0, 65535, "EEG L", "uV", -100, 100, new string('p', 100), new DateTime(2026, 1, 2, 3, 4, 5)); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.Equal(512, new FileInfo(file).Length);
+        Assert.StartsWith("Startdate 02-Jan-2026", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(file), 88, 80));
         using (var fs = new FileStream(file, FileMode.Append))
             for (int s = 0; s < 3; s++)
                 SelreRex.EDFSave.AppendData(fs, Enumerable.Range(0, 256).Select(i => i * 256).ToArray(), true);
@@ -144,6 +149,65 @@ public class JaldeDexTests
         FileIO.SaveToMatlabFile(new[] { new[] { new List<SketchSegment> { seg }, new List<SketchSegment>() } }, "segs", file);
         bytes = File.ReadAllBytes(file);
         Assert.Equal(1, bytes[128 + 16]); // mxCELL_CLASS
+
+        var pair = new[] { new List<SketchSegment> { seg }, new List<SketchSegment>() };
+        FileIO.SaveToMatlabFile(new[] { pair, null, pair }, "segs", file);
+        bytes = File.ReadAllBytes(file);
+        Assert.Equal(2, BitConverter.ToInt32(bytes, 128 + 36)); // two cells: the null entry is skipped
+    }
+
+    [Fact]
+    public void MedianFiltersKeepTheirWindowAndSpreadNaN()
+    {
+        var ramp = Enumerable.Range(0, 20).Select(i => (double)i).ToArray();
+        Assert.Equal(ramp.Skip(1).Take(18), Misc.Medfilt1Sliding(ramp, 3).Skip(1).Take(18));
+        ramp[10] = double.NaN;
+        var med = Misc.Medfilt1(ramp, 3);
+        Assert.All(new[] { 9, 10, 11 }, i => Assert.True(double.IsNaN(med[i])));
+        Assert.Equal(12, med[12]);
+    }
+
+    [Fact]
+    public void StretchInterpolatedFillsTheLastSpan()
+    {
+        Assert.Equal(new double[] { 1, 2, 2, 2 }, Misc.StretchInterpolated(new double[] { 1, 2 }, 4));
+    }
+
+    [Fact]
+    public void PeakFitAndValleyOfABumpAboveZero()
+    {
+        var bump = Enumerable.Range(0, 100).Select(i => 1 + 10 * Math.Exp(-Math.Pow((i - 50) / 5.0, 2))).ToArray();
+        Assert.InRange(Misc.FitPeaks(bump).peak.peakHeight, 10, 11.01);
+        var fall = Enumerable.Range(0, 400).Select(i => i < 200 ? 100 * Math.Pow(1 - i / 200.0, 2) : 0.01 * Math.Sin(i)).ToArray();
+        Assert.InRange(Misc.FindPeakValley(fall, 0), 150, 210);
+    }
+
+    [Fact]
+    public void FftPadsToNfftAndIstftInvertsAShorterWindow()
+    {
+        Assert.Equal(8, FFT.fft(FFT.ToComplex(new double[] { 1, 1, 1, 1 }), 8).Length);
+        var x = Sine(fs * 8, 5);
+        var st = FFT.stft(x, 256, 64, 256, fs);
+        var back = FFT.istft(st.stft, 64, 256, fs).x;
+        Assert.InRange(Rms(Misc.subtract(back.Take(x.Length).ToArray(), x), 512, 1536), 0, 0.05);
+    }
+
+    [Fact]
+    public void CorrelationWaveZeroesAWindowOfMostlyNaN()
+    {
+        var a = Sine(fs * 10, 3);
+        var b = Misc.multiply(a, 0.5);
+        for (int i = 520; i < 720; i++) a[i] = double.NaN;
+        var r = Correlation.CorrelationWave(a, b, 256, 128);
+        Assert.Equal(0, r[5]);
+        Assert.True(r[1] > 0);
+    }
+
+    [Fact]
+    public void AirMaxSpectrogramRowsAreAllFilled()
+    {
+        var rows = FFT.Ann_CreateSpectro_AirMax(Sine(fs * 60, 2), 128, 25, 20, 0, fs * 60, 1, 0);
+        Assert.All(rows, row => Assert.Equal(20, row.Length));
     }
 
     [Fact]

@@ -444,7 +444,7 @@ namespace JaldeDex
                     }
 
 
-                    if (numOversteps > L / 3)
+                    if (numOversteps > valos / 3)
                         result[i] = 0;
                     else
                     {
@@ -657,7 +657,7 @@ namespace JaldeDex
                 lock (cm)
                 {
                     int cc = 0;
-                    for (int k = wsegs[h].startpos; k < wsegs[h].endpos; ++k)
+                    for (int k = wsegs[h].startpos; k <= wsegs[h].endpos; ++k)
                     {
                         cm.emi[k] = result.emi[cc];
                         cm.slopes[k] = result.slopes[cc];

@@ -160,6 +160,7 @@ namespace JaldeDex
                             qual_list[iii] = Math.Min(a1, b1);
 
                         }
+                        else qual_list[iii] = 100000;
 
 
                     }
@@ -1027,6 +1028,7 @@ namespace JaldeDex
 
         public static Complex[] fft(Complex[] A, int nfft = -1)
         {
+            if (nfft > 0) Array.Resize(ref A, nfft);
 
             return MKLWrapper.MKL_FFT(A, 1);
 
@@ -1096,8 +1098,8 @@ namespace JaldeDex
                     {
                         timeslice[j] = stft[j, i / h];
                     }
-                    int idx = 256;
-                    for (int j = 257; j < 512; j++)
+                    int idx = siz - 1;
+                    for (int j = siz; j < timeslice.Length; j++)
                     {
                         timeslice[j] = Complex.Conjugate(timeslice[idx]);
                         idx--;
@@ -1125,8 +1127,8 @@ namespace JaldeDex
                     {
                         timeslice[j] = stft[j, i / h];
                     }
-                    int idx = 255;
-                    for (int j = 257; j < 512; j++)
+                    int idx = siz - 2;
+                    for (int j = siz; j < timeslice.Length; j++)
                     {
                         timeslice[j] = Complex.Conjugate(timeslice[idx]);
                         idx--;
@@ -1196,8 +1198,8 @@ namespace JaldeDex
                     {
                         timeslice[j] = (Complex)stft.GetValue(j, i / h);
                     }
-                    int idx = 256;
-                    for (int j = 257; j < 512; j++)
+                    int idx = siz - 1;
+                    for (int j = siz; j < timeslice.Length; j++)
                     {
                         timeslice[j] = Complex.Conjugate(timeslice[idx]);
                         idx--;
@@ -1225,8 +1227,8 @@ namespace JaldeDex
                     {
                         timeslice[j] = (Complex)stft.GetValue(j, i / h);
                     }
-                    int idx = 255;
-                    for (int j = 257; j < 512; j++)
+                    int idx = siz - 2;
+                    for (int j = siz; j < timeslice.Length; j++)
                     {
                         timeslice[j] = Complex.Conjugate(timeslice[idx]);
                         idx--;
@@ -1504,7 +1506,7 @@ namespace JaldeDex
                 for (int iiii = iii; iiii < Math.Min(iii + skipT, Xg1[0].Length); iiii++)
                 {
                     ctq1 = 0;
-                    for (int jjj = x - 1; jjj < Y.Length - 1; jjj++)
+                    for (int jjj = x - 1; jjj < Y.Length + x - 1; jjj++)
                     {
                         Xg1[jjj][iiii] += Y[ctq1];
                         ctq1++;
@@ -1809,7 +1811,7 @@ namespace JaldeDex
 
 
 
-            P = new double[PL.Length * 2][];
+            P = new double[PL.Length][];
 
             double tempMax = -100000;
 

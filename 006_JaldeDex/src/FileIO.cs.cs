@@ -47,8 +47,10 @@ namespace JaldeDex
 
             var f8da = new MLCell(varname, new int[] { 1, AllSegments.Length - numNulls });
 
-            for (var sk = 0; sk < AllSegments.Length - numNulls; sk++)
+            int cell = 0;
+            for (var sk = 0; sk < AllSegments.Length; sk++)
             {
+                if (AllSegments[sk] == null) continue;
                 var t1 = AllSegments[sk][0];
                 var t2 = AllSegments[sk][1];
 
@@ -76,7 +78,7 @@ namespace JaldeDex
                 var f8daa = new MLCell("", new int[] { 1, 2 });
                 f8daa[0, 0] = f8das;
                 f8daa[0, 1] = f8dd;
-                f8da[sk] = f8daa;
+                f8da[cell++] = f8daa;
             }
 
             var list = new List<MLArray>();
@@ -303,7 +305,7 @@ namespace JaldeDex
         public static void SaveObjectToBinary(object o, string filename)
         {
             BinaryFormatter bf = new BinaryFormatter();
-            Stream fs = new FileStream(filename,
+            using Stream fs = new FileStream(filename,
                FileMode.Create,
                FileAccess.Write, FileShare.None);
 
@@ -312,7 +314,7 @@ namespace JaldeDex
         }
         public static object LoadObjectFromBinary(string filename)
         {
-            Stream fs = new FileStream(filename,
+            using Stream fs = new FileStream(filename,
                 FileMode.Open,
                 FileAccess.Read, FileShare.None);
 

@@ -235,7 +235,7 @@ namespace JaldeDex
 
                 var nonzerosegs2 = Misc.GetNonZeroSegments(t10, medianorder, 1000000);
 
-                var tuplecount = 10000;
+                var tuplecount = myTupleList.Count;
                 for (var i = 3; i < tuplecount - 1; i++,i = Math.Max(i,3))
                 {
 
@@ -587,7 +587,7 @@ var thenumberofepochs = (int)Math.Ceiling(dx.Length / 30d / 256d);
                 BPM[i] = temp.BPM;
                 strength[i] = temp.strength;
 
-                progress += 1.0 / segz.Count;
+                lock (BPM) progress += 1.0 / segz.Count;
               if(i % 10 == 0)
                 {
                     ReportProgress?.Invoke(progress);

@@ -664,7 +664,7 @@ namespace JaldeDex
             int maxs = (int)Math.Round(udl.Length * 2.0 / 3.0);
             int nsteps = Misc.GetNSteps(maxs, stepsize, stepsize);
             int[] ts1 = new int[nsteps];
-            double[] t1 = new double[nsteps];
+            double[] t1 = Enumerable.Repeat(double.NaN, nsteps).ToArray();
 
             int pos = 0;
             int tops = 0;
@@ -707,7 +707,7 @@ namespace JaldeDex
 
 
             int[] ts2 = new int[nsteps];
-            double[] t2 = new double[nsteps];
+            double[] t2 = Enumerable.Repeat(double.NaN, nsteps).ToArray();
             pos = 0;
 
             int tops2 = 0;
@@ -753,7 +753,7 @@ namespace JaldeDex
             }
 
             int[] ts4 = new int[nsteps];
-            double[] t4 = new double[nsteps];
+            double[] t4 = Enumerable.Repeat(double.NaN, nsteps).ToArray();
             pos = 0;
 
 
@@ -823,7 +823,7 @@ namespace JaldeDex
 
 
                 ts1 = new int[nsteps];
-                t1 = new double[nsteps];
+                t1 = Enumerable.Repeat(double.NaN, nsteps).ToArray();
                 pos = 0;
 
                 tops = 0;

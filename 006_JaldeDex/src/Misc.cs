@@ -682,7 +682,7 @@ namespace JaldeDex
                 }
             }
 
-            int endpos = xpos + minci.I - 1;
+            int endpos = xpos + 9 + minci.I * stepsize;
 
             int maxCandidate = Misc.FindFirstIndexAbove(Misc.Diff(Misc.GetSegment(sig, endpos, sig.Length - 1)),0);
 
@@ -1992,7 +1992,7 @@ namespace JaldeDex
 
             double[] peakshape2 = new double[vector_to_search_later.Length];
 
-            for (int i = 1; i < maxpeakn - 1; i++)
+            for (int i = 1; i < maxpeakn - 1; i += 2)
             {
                 FitPeakResult ret_ampr4 = FitPeaks2(ret_ampr.sigout, -1, maxerror);
 
@@ -2002,6 +2002,7 @@ namespace JaldeDex
                 FitPeakResult ret_ampr3 = FitPeaks2(ret_ampr4.sigout, -1, maxerror);
                 peakshape2 = (double[])ret_ampr3.peakshapeout.Clone();
                 ret.peaks.Add(ret_ampr3.peak);
+                ret_ampr = ret_ampr3;
             }
 
             double tallestPeak = -100000;
@@ -2364,7 +2365,8 @@ namespace JaldeDex
 
             CI maxind = Misc.GetSignalMaxCI(c);
 
-            int spos = Misc.FindFirstIndexEqual(Misc.GetSegment(c, maxind.I, c.Length - 1), 0) + maxind.I;
+            int spos = Misc.FindFirstIndexEqual(Misc.GetSegment(c, maxind.I, c.Length - 1), 0);
+            spos = spos == -1 ? c.Length : spos + maxind.I;
             int epos = Misc.FindLastIndexEqual(Misc.GetSegment(c, 0, maxind.I), 0);
 
             Misc.ZeroBelow(ref c, 0);
@@ -2881,7 +2883,7 @@ namespace JaldeDex
             int halfSize = middle.n / 2;
 
             middle.window = new SortedDictionary<double, int>();
-            for (int i = 0; i < Math.Min(middle.n, N); ++i)
+            for (int i = 0; i < Math.Min(halfSize + 1, N); ++i)
                 insert(x[i], ref middle);
 
             //Write first value
@@ -3015,7 +3017,7 @@ namespace JaldeDex
             double[] y2 = xnew2[idx2];
             for (int i3 = 0; i3 < N; i3++)
             {
-                if (double.IsNaN(xnew2[idx1B.Length - 1][i3]))
+                if (double.IsNaN(xnew2[0][i3]))
                 {
                     y2[i3] = double.NaN;
                 }
@@ -3070,6 +3072,7 @@ namespace JaldeDex
                 r2 = Math.Min(r2, ret.Length - 1);
                 Replace(ref ret, r1, r2, linspace(a[i], a[i + 1], r2 - r1 + 1));
             }
+            fill(ref ret, (int)(((double)(a.Length - 1) / (double)a.Length) * len), len - 1, a[a.Length - 1]);
             return (ret);
         }
 
@@ -5868,7 +5871,7 @@ namespace JaldeDex
                 double sum_Ts = 0;
                 int cp = 0;
 
-                for (int j = spos2; j < epos2; j++)
+                for (int j = spos2; j <= epos2; j++)
                 {
                     Ms[cp] = a[0, j];
                     Ind[cp] = a[1, j];

@@ -58,6 +58,8 @@ namespace JaldeDex {
 
             for (int lr = 1; lr <= 2; lr++) {
                 fsegs_allpts[lr-1] = new List<SketchSegment>();
+                blink_LR_map = new double[L];
+                blink_LR_epochs = new int[L, 2];
                 double[] use_this_bit;
                 if (lr == 1)
                     use_this_bit = bit;
@@ -1022,7 +1024,7 @@ namespace JaldeDex {
                             if (currcorr.corr < origcorr) {
                                 thiscorr = currcorr.corr;
                                 xstart = currcorr.spos - 1 + xstart;
-                                xend = currcorr.epos - 1 + xstart;
+                                xend = currcorr.epos - 1 + curr.x1;
                                 if (xend - xstart < smallestWidth) {
                                     too_narrow = true;
                                 }

@@ -80,8 +80,8 @@ namespace SelreRex
                     string fileheader = ""; //add to this as we go along, ASCII format
 
                     string recordingTimeStr = string.Format("{0,-8}", 0);
-                    string patientIDStr = string.Format("{0,-80}", patientid);
-                    string recordingIDStr = string.Format("{0,-80}", "Startdate " + recDate.ToString("dd-MMM-yyyy") + " [SeldaRel]");
+                    string patientIDStr = string.Format("{0,-80}", patientid).Substring(0, 80);
+                    string recordingIDStr = string.Format("{0,-80}", "Startdate " + recDate.ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture) + " [SeldaRel]");
                     string startdateStr = string.Format("{0,-8}", recDate.ToString("dd.MM.yy"));
                     string startTimeStr = string.Format("{0,-8}", recDate.ToString("HH.mm.ss"));
                     string headerSizeStr = string.Format("{0,-8}", "512");
@@ -103,11 +103,11 @@ namespace SelreRex
 
                     //ready to write first part of header now
 
-                    string labelStr = string.Format("{0,-16}", label);
+                    string labelStr = string.Format("{0,-16}", label).Substring(0, 16);
                     string transducerStr = string.Format("{0,-80}", "Ag/AgCl Electrode"); //transducer type
-                    string physicalDimensionsStr = string.Format("{0,-8}", physicalDimensions); //uV or g, etc
-                    string physicalMinimumStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,-8}", physicalmin);
-                    string physicalMaximumStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,-8}", physicalmax);
+                    string physicalDimensionsStr = string.Format("{0,-8}", physicalDimensions).Substring(0, 8); //uV or g, etc
+                    string physicalMinimumStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,-8}", physicalmin).Substring(0, 8);
+                    string physicalMaximumStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0,-8}", physicalmax).Substring(0, 8);
 
                     //need to represent digital min and max as -32767 to +32767
                     if (digitalmax > 32767)

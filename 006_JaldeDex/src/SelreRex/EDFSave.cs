@@ -103,8 +103,8 @@ namespace SelreRex
 
 
                     string version_format = String.Format("{0,-8}", 0);
-                    string patient_id = String.Format("{0,-80}", patientid);
-                    string recordingCharacterisitc = String.Format("{0,-80}", "Startdate " + creationDate.ToString("dd-MMM-yyyy") + " [SeldaRel]");
+                    string patient_id = String.Format("{0,-80}", patientid).Substring(0, 80);
+                    string recordingCharacterisitc = String.Format("{0,-80}", "Startdate " + creationDate.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture) + " [SeldaRel]");
                     string startdataRecording = String.Format("{0,-8}", creationDate.ToString("dd.MM.yy"));
                     string startTimeRecording = String.Format("{0,-8}", creationDate.ToString("HH.mm.ss"));
                     string  numberOfBytesInHeader = String.Format("{0,-8}", (_height + 1) * 256);
@@ -136,11 +136,11 @@ namespace SelreRex
                     // prefiltering						    80
                     // nrs								    8
                     // reserved							    32
-                    string _label = String.Format("{0,-16}", label);
+                    string _label = String.Format("{0,-16}", label).Substring(0, 16);
                     string _transducertype = String.Format("{0,-80}", "Ag/AgCl Electrode");
-                    string _physicalDimensions = String.Format("{0,-8}", physicalDimensions);
-                    string _physicalMin = String.Format(CultureInfo.InvariantCulture, "{0,-8}", physicalmin);
-                    string _physicalMax = String.Format(CultureInfo.InvariantCulture, "{0,-8}", physicalmax);
+                    string _physicalDimensions = String.Format("{0,-8}", physicalDimensions).Substring(0, 8);
+                    string _physicalMin = String.Format(CultureInfo.InvariantCulture, "{0,-8}", physicalmin).Substring(0, 8);
+                    string _physicalMax = String.Format(CultureInfo.InvariantCulture, "{0,-8}", physicalmax).Substring(0, 8);
                     
 
                     if (digitalmax>32767)
