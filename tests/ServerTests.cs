@@ -59,10 +59,12 @@ public class ServerClient : IDisposable
 
     public void Send(string line) => writer.Write(line + "\r\n");
 
-    public void Authenticate()
+    public void Authenticate() => Send(Hello(Greeting));
+
+    public static string Hello(string greeting)
     {
-        double r = double.Parse(Greeting.Substring(Greeting.LastIndexOf('.') + 1));
-        Send("HELLO " + (int)Math.Abs(Math.Tan((r - 80224) * r) * r));
+        double r = double.Parse(greeting.Substring(greeting.LastIndexOf('.') + 1));
+        return "HELLO " + (int)Math.Abs(Math.Tan((r - 80224) * r) * r);
     }
 
     /// <summary>Lines read until one matches or the time runs out.</summary>
@@ -206,6 +208,69 @@ public class ServerTests
 
         var refused = new BrabeZa.TalraZo(link, new TalraZoOptions { TCP_SOCKET_PORT = TestPorts.Free(), NO_LOG = 1, CLIENT_WRITE_LATENCY = 5, LOCAL_IP_PROBE_ADDRESS = "127.0.0.1", UPLOADER_USERNAME = "user" });
         Assert.Equal(ServerError.UPLOADER_AUTH, refused.LastError);
+    }
+
+    [Fact]
+    public void WebsocketClientsFramesAreReadAndItGetsFramedLines()
+    {
+        using var tcp = new TcpClient("127.0.0.1", server.Port);
+        tcp.ReceiveTimeout = 5000;
+        var stream = tcp.GetStream();
+        string ReadTo(string end)
+        {
+            var text = new System.Text.StringBuilder();
+            while (!text.ToString().EndsWith(end)) text.Append((char)stream.ReadByte());
+            return text.ToString();
+        }
+        var greeting = ReadTo("\n").Trim();
+        var upgrade = System.Text.Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nUpgrade: websocket\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+        stream.Write(upgrade, 0, upgrade.Length);
+        Assert.Contains("101 Switching Protocols", ReadTo("\r\n\r\n"));
+
+        var hello = System.Text.Encoding.ASCII.GetBytes(ServerClient.Hello(greeting) + "\r\n");
+        var mask = new byte[] { 1, 2, 3, 4 };
+        IEnumerable<byte> Frame(IEnumerable<byte> payload) =>
+            new byte[] { 0x81, (byte)(0x80 + payload.Count()) }.Concat(mask).Concat(payload.Select((b, i) => (byte)(b ^ mask[i % 4])));
+        var twoFrames = Frame(hello.Take(4)).Concat(Frame(hello.Skip(4))).ToArray();
+        stream.Write(twoFrames, 0, twoFrames.Length);
+
+        string payloadText = "";
+        for (int i = 0; i < 50 && !payloadText.Contains("D01."); i++)
+        {
+            Assert.Equal(0x81, stream.ReadByte());
+            int len = stream.ReadByte();
+            if (len == 126) len = (stream.ReadByte() << 8) + stream.ReadByte();
+            var payload = new byte[len];
+            for (int got = 0; got < len; ) got += stream.Read(payload, got, len - got);
+            payloadText = System.Text.Encoding.ASCII.GetString(payload);
+        }
+        Assert.Contains("D01.", payloadText);
+    }
+
+    [Fact]
+    public void AsyncReadStartsAgainAfterAStop()
+    {
+        var link = new USBHIDLink("04D8", "003F", true);
+        link.connectIfPresent();
+        int packets = 0;
+        link.usbHandler += (code, data) => { if (code == (int)USBHIDLink.USBEvent.TIMED_ASYNC_PACKET_RECEIVED) Interlocked.Increment(ref packets); };
+        link.BeginAsyncRead();
+        for (int i = 0; i < 50 && packets == 0; i++) Thread.Sleep(20);
+        link.StopAsyncRead();
+        Thread.Sleep(100);
+        packets = 0;
+        link.BeginAsyncRead();
+        Thread.Sleep(500);
+        link.StopAsyncRead();
+        link.destroy();
+        Assert.True(packets > 0);
+    }
+
+    [Fact]
+    public void OlderUnpackerTakesAThirtyBytePacket()
+    {
+        var unpacked = new SelreRex.PacketUnpacker().UnpackBuffer_previous(new byte[30]);
+        Assert.NotEmpty(unpacked);
     }
 
     [Fact]

@@ -5,6 +5,7 @@ namespace BrabeZa
         NONE = 0,
         UPLOADER_AUTH = 1,
         CANNOT_BIND_PORT = 2,
+        INIT_FAILED = 3,
     }
 
     public enum ServiceState : int

@@ -45,6 +45,7 @@ namespace BrabeZa
     private long longpacketcount = 0;
     private double average_ms = 0;
     private bool PROCESSING_PACKET = false;
+    private readonly object packetLock = new object();
 
     public delegate void TalraZoDelegate(int fps, int fps_eeg_reconstructed, int fps_eeg_interpolated);
     public event TalraZoDelegate FPSReport;
@@ -265,8 +266,7 @@ namespace BrabeZa
       {
          
         WebClient wc = new WebClient();
-        username = username.Replace("+", "%2B");
-        string webpage = "http://devicevendor.example/ulink.php?mode=check_user&username=" + username + "&password=" + password +
+        string webpage = "http://devicevendor.example/ulink.php?mode=check_user&username=" + Uri.EscapeDataString(username) + "&password=" + Uri.EscapeDataString(password) +
             "&localip=" + localIP + "&port=" + port;
         
         string result = wc.DownloadString(webpage);
@@ -461,9 +461,11 @@ namespace BrabeZa
         MessageRetryTimer.AutoReset = true;
         MessageRetryTimer.Start();
       }
-      catch (Exception)
+      catch (Exception e)
       {
         m_server = null;
+        LastError = ServerError.INIT_FAILED;
+        Log.e("Server initialisation failed: " + e.Message, ConsoleColor.Red);
       }
     }
 
@@ -568,13 +570,16 @@ namespace BrabeZa
         double ms_since_last_sample = (sw.ElapsedTicks * 1000000.0) / Stopwatch.Frequency;
         ms_since_last_sample = (DateTimeOffset.UtcNow.Ticks - 621355968000000000L) / 10.0;
 
-        while (PROCESSING_PACKET)
+        lock (packetLock)
         {
-          Log.l("AsyncPacketReceived, but still processing old packet.");
-          Thread.Sleep(1);
-        }
+          while (PROCESSING_PACKET)
+          {
+            Log.l("AsyncPacketReceived, but still processing old packet.");
+            Thread.Sleep(1);
+          }
 
-        PROCESSING_PACKET = true;
+          PROCESSING_PACKET = true;
+        }
         TimedAsyncObject tao = (TimedAsyncObject)data;
 
         bool previous_version = ZMAX_TOTAL_VERSION;

@@ -59,7 +59,7 @@ namespace BrabeZa
 
 		//The pressence of a syncData makes the Read function wait
 		//... until the data is received, and if it is received, returns this
-		byte[] syncData;
+		volatile byte[] syncData;
 
 		public delegate void USBEventDelegate(int eventcode, object data);
 		public event USBEventDelegate usbHandler;
@@ -284,6 +284,7 @@ namespace BrabeZa
         {
           if (mono_linux)
           {
+            MonoLinuxThreadAbortFlag = false;
             MonoLinuxReadThread = new System.Threading.Thread(MonoLinuxReadRoutine);
             MonoLinuxReadThread.Start();
           }
@@ -619,7 +620,7 @@ namespace BrabeZa
 			regValue = (ushort)((syncData[0] << 8) + syncData[1]);
 			syncData = null;
 
-			return 0xff;
+			return 0;
 		}
 
 		public void Disconnect()

@@ -97,10 +97,11 @@ namespace BrabeZa
                                         indent = new StringBuilder(trailingSpaces).Insert(0, spaces, recursion).ToString();
 
                                         // Add element name and value (= the object's ToString() value)
-                                        result.AppendFormat("{0}{1} = {2}\n", indent, elementName, element.ToString());
+                                        result.AppendFormat("{0}{1} = {2}\n", indent, elementName, element == null ? "null" : element.ToString());
 
                                         // Dump the element's properties
-                                        result.Append(var_dump(element, recursion + 2));
+                                        if (element != null)
+                                            result.Append(var_dump(element, recursion + 2));
 
                                         elementCount++;
                                     }

@@ -38,7 +38,7 @@ namespace SelreRex
         }
         public int Accel_fixdata_12bit(byte p, byte p2) {
             int temp = ((int)p * 256 + p2) >> 4;
-            if (temp > 2048)
+            if (temp > 2047)
 		        temp = (-4096 + temp);
             return temp;
         }
@@ -331,7 +331,7 @@ namespace SelreRex
                 this.dark_ac += (byte)((buf[13] << 2) + (buf[14] >> 6));
             }
 
-            if (buf.Length >= 30)
+            if (buf.Length >= 32)
             {
                 rxbuf[29] = buf[29];
                 rxbuf[30] = buf[30];

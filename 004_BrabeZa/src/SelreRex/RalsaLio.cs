@@ -192,7 +192,7 @@ namespace SelreRex
                     {
                         try
                         {
-                            Byte[] msg_bytes = GetBytes(data);
+                            Byte[] msg_bytes = WEBSOCKET_ENCODING ? GetWebsocketFrame(data) : GetBytes(data);
                             m_clientSocket.Send(msg_bytes);
                         }
                         catch (SocketException ex)
@@ -257,6 +257,24 @@ namespace SelreRex
         static Byte[] GetBytes(string str)
         {
             return Encoding.ASCII.GetBytes(str);
+        }
+
+        static Byte[] GetWebsocketFrame(string str)
+        {
+            Byte[] payload = GetBytes(str);
+            var frame = new List<byte> { 0x81 };
+            if (payload.Length <= 125)
+                frame.Add((byte)payload.Length);
+            else if (payload.Length <= 65535)
+                frame.AddRange(new byte[] { 126, (byte)(payload.Length >> 8), (byte)payload.Length });
+            else
+            {
+                frame.Add(127);
+                for (int i = 7; i >= 0; i--)
+                    frame.Add((byte)((long)payload.Length >> (8 * i)));
+            }
+            frame.AddRange(payload);
+            return frame.ToArray();
         }
 
         List<byte[]> decodeWebsocketFrame(byte[] bytes)
@@ -368,7 +386,8 @@ namespace SelreRex
 
             if (WEBSOCKET_ENCODING)
             {
-                buffer = GetDecodedData(byteBuffer, byteBuffer.Length);
+                foreach (byte[] part in decodeWebsocketFrame(new List<byte>(byteBuffer).GetRange(0, size).ToArray()))
+                    buffer += Encoding.ASCII.GetString(part);
                 buffer = buffer.Replace("\\\\", "\\");
             }
             else

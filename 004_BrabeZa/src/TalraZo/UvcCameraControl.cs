@@ -16,8 +16,8 @@ namespace TalraZo
         private const int KSPROPERTY_VIDEOPROCAMP_EXPOSURE = 5;
         
         // Control flags
-        private const int KSPROPERTY_CAMERACONTROL_FLAGS_MANUAL = 0x0001;
-        private const int KSPROPERTY_CAMERACONTROL_FLAGS_AUTO = 0x0002;
+        private const int KSPROPERTY_CAMERACONTROL_FLAGS_MANUAL = 0x0002;
+        private const int KSPROPERTY_CAMERACONTROL_FLAGS_AUTO = 0x0001;
         
         // COM Interfaces for camera control
         [ComImport, Guid("C6E13370-30AC-11d0-A18C-00A0C9118956"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
