@@ -45,7 +45,7 @@ public class RecorderTests
     {
         var rec = Dial();
         string folder = NewFolder();
-        rec.StartRecording(folder, "P1");
+        rec.StartRecording(folder, "P1" + new string('x', 98)); // longer than the 80 characters of its field
         WaitFor(() => rec.totalsamples >= 1400);
         rec.StopRecording();
         rec.StopListener();
@@ -100,6 +100,9 @@ public class RecorderTests
         rec.NewSecondReceived += (s, dx, dy, dz, nl, nr) => seconds.Add(nl);
         rec.NewEpochReceived += e => epochs.Add(e.epochN);
         rec.ReadFile(folder);
+        string copy = NewFolder();
+        rec.SaveCopy(copy);
+        Assert.Equal("65", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(copy, "EEG L.edf")), 236, 8).Trim());
         Assert.Equal(65, seconds.Count);
         Assert.All(seconds, range => Assert.Equal(100, range, 6));
         Assert.Equal(new[] { 1, 2 }, epochs);
@@ -194,13 +197,47 @@ public class RecorderTests
     }
 
     [Fact]
+    public void SlotAcknowledgedWithoutBytesIsReportedAsUnknown()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new Rex.AsyncClient("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        var rmc = new Rex.RetriableMessageClient();
+        rmc.SetClientObject(client);
+        var connected = new ManualResetEventSlim();
+        client.Connected += a => { connected.Set(); a.Receive(); };
+        client.MessageReceived += (a, msg) => a.Receive();
+        string error = null;
+        Rex.RetriableMessageClient.SlotResultHandler handler = (ok, err, slot) => error = err;
+        Rex.RetriableMessageClient.ReceivedSlotResult += handler;
+        try
+        {
+            client.StartClient();
+            using var peer = listener.AcceptTcpClient();
+            Assert.True(connected.Wait(5000));
+            rmc.IdleMode_GetSlot();
+            string id = new StreamReader(peer.GetStream()).ReadLine().Split(' ')[2];
+            var ack = Encoding.ASCII.GetBytes("IDLEMODE_ACKBYTES " + id + "\r\n");
+            peer.GetStream().Write(ack, 0, ack.Length);
+            WaitFor(() => error != null, 5000);
+            Assert.Equal("UNKNOWN", error);
+        }
+        finally
+        {
+            Rex.RetriableMessageClient.ReceivedSlotResult -= handler;
+            client.StopClient();
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void TypedPathMistakesAreAnsweredAndTheHostReadsOn()
     {
         string missing = Path.Combine(NewFolder(), "missing");
         TextReader stdin = Console.In;
         TextWriter stdout = Console.Out;
         var output = new StringWriter();
-        Console.SetIn(new StringReader("record " + missing + " P1\nconvert " + missing + ".dat " + NewFolder() + "\nquit\n"));
+        Console.SetIn(new StringReader("record " + missing + " P1\nconvert " + missing + ".dat " + NewFolder() + "\nvibrate 300\ncopy " + missing + "\nquit\n"));
         Console.SetOut(output);
         try { TellaTiaAsm::TellaTia.Program.Main(new string[0]); }
         finally
@@ -210,6 +247,8 @@ public class RecorderTests
         }
         Assert.Contains("record: no folder " + missing, output.ToString());
         Assert.Contains("convert: no file " + missing + ".dat", output.ToString());
+        Assert.Contains("usage: see README", output.ToString());
+        Assert.False(Directory.Exists(missing));
     }
 }
 

@@ -208,6 +208,7 @@ public class ServerTests
 
         var refused = new BrabeZa.TalraZo(link, new TalraZoOptions { TCP_SOCKET_PORT = TestPorts.Free(), NO_LOG = 1, CLIENT_WRITE_LATENCY = 5, LOCAL_IP_PROBE_ADDRESS = "127.0.0.1", UPLOADER_USERNAME = "user" });
         Assert.Equal(ServerError.UPLOADER_AUTH, refused.LastError);
+        refused.StopServer(); // its link reads the shared stand-in dongle until it stops
     }
 
     [Fact]

@@ -122,6 +122,7 @@ namespace SelreRex
                             try
                             {
                                 messages_to_use.RemoveAt(i);
+                                i--;
                             }
                             catch (ArgumentOutOfRangeException argh)
                             {
@@ -270,6 +271,8 @@ namespace SelreRex
                 else
                 {
                     bool receivedValidReply = false;
+                    if (reply == null)
+                        reply = new byte[0];
                     if (reply.Length == 1)
                     {
                         if (reply[0] == 0x0A)
@@ -461,7 +464,7 @@ namespace SelreRex
                   },
             0,
                     callback
-            ).id;
+            )?.id ?? -1;
         }
 
         public void LiveMode_SetLEDS(byte r, byte g, byte b, byte r2, byte g2, byte b2, byte pwm1, byte pwm2, RetriableMessage.CallBack callback)

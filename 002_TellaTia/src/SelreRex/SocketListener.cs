@@ -63,6 +63,7 @@ namespace SelreRex
                 var gateway = (from nic in NetworkInterface.GetAllNetworkInterfaces()
                                from prop in nic.GetIPProperties().GatewayAddresses
                                where nic.OperationalStatus == OperationalStatus.Up
+                               where prop.Address.AddressFamily == AddressFamily.InterNetwork
                                select prop.Address.ToString()).FirstOrDefault();
 
                 if (gateway != null)
@@ -86,7 +87,7 @@ namespace SelreRex
         {
             string localip = getLocalIP();
 
-            server = new TcpListener(IPAddress.Parse(localip), port);
+            server = new TcpListener(localip == "?" ? IPAddress.Any : IPAddress.Parse(localip), port);
 
             server.Start();
 

@@ -71,6 +71,11 @@ namespace SelreRex
                 {
                     trace("Nullreferenceexception in timer1_tick");
                 }
+                catch (SocketException)
+                {
+                    socketObj.Close();
+                    socketObj = null;
+                }
 
                 Disconnected(this);
 
@@ -299,6 +304,7 @@ namespace SelreRex
             if (socketObj != null)
             {
                 state.sb.Clear();
+                last_truncated_string = "";
             }
         }
 
@@ -453,6 +459,8 @@ namespace SelreRex
 
         public void Dispose()
         {
+            timer1.Enabled = false;
+            timer1.Dispose();
             connected.Close();
             sent.Close();
             received.Close();

@@ -109,7 +109,7 @@ namespace TellaTia
             foreach (FileSystemInfo aFile in (diJS.Exists ? diJS.GetFileSystemInfos() : new FileSystemInfo[0]).OrderByDescending(f => f.LastWriteTime))
             {
                 string origFn = aFile.FullName;
-                if (origFn.IndexOf(".js") == origFn.Length - 3)
+                if (origFn.EndsWith(".js"))
                 {
                     DateTime writeTime1 = File.GetLastWriteTime(origFn);
                     string[] test = origFn.Split('\\');
@@ -152,14 +152,14 @@ namespace TellaTia
             if (result == true)
             {
                 // Initialize and open a stream reader
-                FileStream stream = new FileStream(openFileDialog.FileName, FileMode.Open);
+                FileStream stream = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read);
                 try
                 {
-                    BinaryFormatter bf = new BinaryFormatter();
+                    BinaryFormatter bf = new BinaryFormatter { Binder = new ProfileBinder(typeof(SWSProfile), typeof(List<double[]>)) };
                     swsProfile = (SWSProfile)bf.Deserialize(stream);
                     fileNameSWS.Text = openFileDialog.FileName;
                 }
-                catch (System.Runtime.Serialization.SerializationException)
+                catch (Exception ex) when (ex is System.Runtime.Serialization.SerializationException || ex is InvalidCastException)
                 {
                     MessageBox.Show("Incorrect file format.");
                 }
@@ -291,14 +291,14 @@ namespace TellaTia
 
                 if (System.IO.File.Exists(uis.swsFileName))
                 {
-                    FileStream stream = new FileStream(uis.swsFileName, FileMode.Open);
+                    FileStream stream = new FileStream(uis.swsFileName, FileMode.Open, FileAccess.Read);
                     try
                     {
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter { Binder = new ProfileBinder(typeof(SWSProfile), typeof(List<double[]>)) };
                         swsProfile = (SWSProfile)bf.Deserialize(stream);
                         fileNameSWS.Text = uis.swsFileName;
                     }
-                    catch (System.Runtime.Serialization.SerializationException)
+                    catch (Exception ex) when (ex is System.Runtime.Serialization.SerializationException || ex is InvalidCastException)
                     {
                         MessageBox.Show("Incorrect file format for SWS Profile.");
                     }
@@ -393,15 +393,15 @@ namespace TellaTia
             if (result == true)
             {
                 // Initialize and open a stream reader
-                FileStream stream = new FileStream(openFileDialog.FileName, FileMode.Open);
+                FileStream stream = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read);
                 try
                 {
-                    BinaryFormatter bf = new BinaryFormatter();
+                    BinaryFormatter bf = new BinaryFormatter { Binder = new ProfileBinder(typeof(List<Peak>), typeof(Peak)) };
                     List<Peak> q = (List<Peak>)bf.Deserialize(stream);
                     fileName.Text = openFileDialog.FileName;
                     PeakFileName = openFileDialog.FileName;
                 }
-                catch (System.Runtime.Serialization.SerializationException)
+                catch (Exception ex) when (ex is System.Runtime.Serialization.SerializationException || ex is InvalidCastException)
                 {
                     MessageBox.Show("Incorrect file format.");
                 }

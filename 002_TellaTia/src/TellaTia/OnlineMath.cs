@@ -208,7 +208,7 @@ namespace TellaTia
             try
             {
                 using (Stream stream = File.OpenRead(file))
-                    REM_referencePeaks = (List<Peak>)new BinaryFormatter().Deserialize(stream);
+                    REM_referencePeaks = (List<Peak>)new BinaryFormatter { Binder = new ProfileBinder(typeof(List<Peak>), typeof(Peak)) }.Deserialize(stream);
                 return REM_referencePeaks.Count > 0;
             }
             catch (Exception)

@@ -96,7 +96,7 @@ namespace TellaTia
                         default: Console.WriteLine("unknown command " + a[0]); break;
                     }
                 }
-                catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+                catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is OverflowException || e is ArgumentOutOfRangeException)
                 {
                     Console.WriteLine("usage: see README");
                 }

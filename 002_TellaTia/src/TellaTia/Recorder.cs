@@ -348,7 +348,7 @@ namespace TellaTia
 
 		int GetTotalRecordedSeconds()
 		{
-			return (int)((((filestreams[0].CanSeek ? filestreams[0].Position : new FileInfo(filenames[0]).Length) - 512) / 256) / 2);
+			return (int)((((filestreams != null && filestreams[0].CanSeek ? filestreams[0].Position : new FileInfo(Path.Combine(recordingPath, "EEG L.edf")).Length) - 512) / 256) / 2);
 		}
 		void FinalizeFiles(DateTime? creationDate)
 		{
@@ -597,11 +597,11 @@ namespace TellaTia
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 1/7");
 
-			double[] edfeegr  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG L.edf"));
+			double[] edfeegr  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG R.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 2/7");
 
-			double[] edfeegl  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG R.edf"));
+			double[] edfeegl  = TelnerixEDF.ReadSingleSignal(Path.Combine(folder, "EEG L.edf"));
 			if (ReadFileProgress != null)
 				ReadFileProgress("Reading files 3/7");
 			
@@ -1007,9 +1007,9 @@ namespace TellaTia
 
 		double[] TrimNANs(double[] oxy)
 		{
-			for (int i=0; i < this.oxy_ir_ac.Length; i++)
+			for (int i=0; i < oxy.Length; i++)
 			{
-				if (!double.IsNaN(this.oxy_ir_ac[i]))
+				if (!double.IsNaN(oxy[i]))
 						return Arrays.SubArray(oxy, i, oxy.Length - i - 1);
 			}
 			return null;
@@ -1151,7 +1151,7 @@ namespace TellaTia
 		
 		public void SaveCopy(string savepathname)
 		{						
-			if (recordingPath == null) return;
+			if (string.IsNullOrEmpty(recordingPath)) return;
                     
 			Directory.CreateDirectory(savepathname);
 			
@@ -1596,7 +1596,7 @@ namespace TellaTia
                                 .Where(a=>a.props.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                                 .Select(a => a.props.Address.ToString());
 
-                        var relevantip = possibleAddresses.First();
+                        var relevantip = possibleAddresses.FirstOrDefault();
 
                         if (relevantip != null)
                         {

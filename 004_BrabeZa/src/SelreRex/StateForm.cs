@@ -24,7 +24,10 @@ namespace SelreRex
         public override Type BindToType(string assemblyName, string typeName)
         {
             string exeAssembly = System.Reflection.Assembly.GetExecutingAssembly().FullName;
-            return Type.GetType(String.Format("{0}, {1}", typeName, exeAssembly));
+            Type t = Type.GetType(String.Format("{0}, {1}", typeName, exeAssembly));
+            if (t != typeof(ServerState))
+                throw new System.Runtime.Serialization.SerializationException("Unexpected type in the server state: " + typeName);
+            return t;
         }
     }
 
