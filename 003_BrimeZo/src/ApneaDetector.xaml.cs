@@ -66,7 +66,13 @@ public partial class ApneaDetector : Window
         var ofd = new OpenFileDialog { Filter = "Apnea detector settings|*.apdetect" };
         if (ofd.ShowDialog() == true)
         {
-            var m = JsonConvert.DeserializeObject<ApneaDetectorSettings>(File.ReadAllText(ofd.FileName));
+            ApneaDetectorSettings m;
+            try { m = JsonConvert.DeserializeObject<ApneaDetectorSettings>(File.ReadAllText(ofd.FileName)); }
+            catch (JsonException ex)
+            {
+                MessageBox.Show(ex.Message, "Unreadable settings file", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             if (m != null)
             {
                 if (m.Version < 1) MessageBox.Show($"This settings file is version {m.Version}, but the current version is {1}. Please reconfigure your settings.", "Incompatible settings file", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -88,6 +88,12 @@ namespace BrimeZo
             if (ofd.ShowDialog() != true) return;
             ScoringFile sf = ScoringFile.ReadFromBinaryFile<ScoringFile>(ofd.FileName);
             sv.SetHypnogram(sf.hypnogram);
+            if (sf.ag != null)
+            {
+                sv.ann_grid = sf.ann_grid;
+                sv.ag = sf.ag;
+                sv.SetSpectroGradient();
+            }
             sv.SetLights(sf.lights_out, sf.lights_on);
             sv.SetXpos((sf.epochn - 1) * 30);
             sv.InvalidateChannels();

@@ -184,7 +184,7 @@ namespace BrimeZo
                 }
                 else if (sec_x1 >= _secposstart && _secposend >= sec_x2)
                 {
-                    if (sec_x1 > sec_x2) return;
+                    if (sec_x1 > sec_x2) continue;
 
                     g.Background = new SolidColorBrush(Color.FromArgb(fillAlpha, m.color.R, m.color.G, m.color.B));
                     double width = (sec_x2 - sec_x1) * (this.ActualWidth - 30) / _epochsize;
@@ -212,7 +212,7 @@ namespace BrimeZo
                 }
                 else
                 {
-                    return;
+                    continue;
                 }
 
                 g.MouseEnter += B_MouseEnter;

@@ -75,8 +75,9 @@ namespace BrimeZo
             }
             else
             {
-                // Clamp active index to valid range
-                int newActive = Math.Min(index, _tracks.Count - 1);
+                // Keep the active track; if it was the one closed, clamp its index to the valid range
+                int newActive = _activeIndex > index ? _activeIndex - 1
+                              : _activeIndex == index ? Math.Min(index, _tracks.Count - 1) : _activeIndex;
                 _activeIndex = -1; // reset so SetActive always fires the event
                 SetActive(newActive);
             }

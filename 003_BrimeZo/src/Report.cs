@@ -165,7 +165,7 @@ namespace BrimeZo
             d += " ['Epoch',  'Stage'],\n";
             for (int i = 0; i < hr.b.Length; i++)
             {
-                d += " [" + i + ", " + hr.b[i].ToString() + "]";
+                d += " [" + i + ", " + hr.b[i].ToString(System.Globalization.CultureInfo.InvariantCulture) + "]";
                 if (i < hr.b.Length - 1)
                     d += ", \n";
             }
@@ -190,7 +190,7 @@ namespace BrimeZo
             d += " ['Epoch',  'Head pos'],\n";
             for (int i = 0; i < headAngle.Length; i++)
             {
-                d += " [" + (i + 1) + ", " + headAngle[i] + "]";
+                d += " [" + (i + 1) + ", " + headAngle[i].ToString(System.Globalization.CultureInfo.InvariantCulture) + "]";
                 if (i < nEpochs - 1)
                     d += ", \n";
             }
@@ -220,7 +220,7 @@ namespace BrimeZo
             {
                 int epoch = i + 1;
                 double arousal = sv.GetEpochMovement(epoch);
-                d += " [" + i + ", " + arousal + "]";
+                d += " [" + i + ", " + arousal.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]";
                 if (i < nEpochs - 1)
                     d += ", \n";
             }
@@ -251,7 +251,7 @@ namespace BrimeZo
             noise = Misc.subtract(noise, Misc.minOfSegment(noise, 0, nEpochs - 2));
             for (int i = 0; i < nEpochs - 1; i++)
             {
-                d += " [" + i + ", " + noise[i] + "]";
+                d += " [" + i + ", " + noise[i].ToString(System.Globalization.CultureInfo.InvariantCulture) + "]";
                 if (i < nEpochs - 1)
                     d += ", \n";
             }
@@ -279,7 +279,7 @@ namespace BrimeZo
             {
                 int epoch = i + 1;
                 double light = sv.GetEpochLight(epoch);
-                d += " [" + i + ", " + light + "]";
+                d += " [" + i + ", " + light.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]";
                 if (i < nEpochs - 1)
                     d += ", \n";
             }

@@ -57,7 +57,8 @@ namespace BrimeZo
             besto = new int[0];
             var n = panel.Children.Count;
             origImage = new BitmapImage();
-            origImage = ConvertBitmap(new System.Drawing.Bitmap(800, 512));
+            using (var blank = new System.Drawing.Bitmap(800, 512))
+                origImage = ConvertBitmap(blank);
             lastPicSize = new System.Windows.Size(800, 512);
             this.Redraw();
         }
@@ -117,7 +118,7 @@ namespace BrimeZo
             scr.Y = Math.Round(p.Y * (this.ActualHeight) / (origImage.PixelHeight));
 
             scr.X = Math.Max(0, scr.X);
-            scr.X = Math.Min(besto.Length-1, scr.X);
+            scr.X = Math.Min(this.ActualWidth-1, scr.X);
 
             scr.Y = Math.Max(0, scr.Y);
             scr.Y = Math.Min(this.ActualHeight-1, scr.Y);

@@ -1221,7 +1221,7 @@ namespace BrimeZo
                     if (oom)
                     {
                         MessageBox.Show("Out of memory. Please run this software on a 64 bit system.");
-                        Application.Current.Shutdown();
+                        Application.Current.Dispatcher.Invoke(new Action(() => Application.Current.Shutdown()));
                         return;
                     }
                     else
@@ -1236,15 +1236,12 @@ namespace BrimeZo
                 Directory.CreateDirectory(xxpath);
                 string agFilename = ((deviceType == "ZMAX") ? "ag.dat" : "airmax_ag.dat");
                 string annagFilename = ((deviceType == "ZMAX") ? "ann_grid.dat" : "airmax_ann_grid.dat");
-                FileStream fs = File.Create(xxpath + "\\" + agFilename);
                 BinaryFormatter bf = new BinaryFormatter();
+                using (FileStream fs = File.Create(xxpath + "\\" + agFilename))
+                    bf.Serialize(fs, ag);
 
-                bf.Serialize(fs, ag);
-                fs.Close();
-
-                fs = File.Create(xxpath + "\\" + annagFilename);
-                bf.Serialize(fs, ann_grid);
-                fs.Close();
+                using (FileStream fs = File.Create(xxpath + "\\" + annagFilename))
+                    bf.Serialize(fs, ann_grid);
 
                 spectro_gradient_point = 0.44;
 

@@ -318,6 +318,8 @@ namespace BrimeZo
 
         private void XSizeButton_Click(object sender, RoutedEventArgs e)
         {
+            if (hypnogram == null)
+                return;
             if (MainGrid.Width == hypnogram.Length)
             {
                 DependencyObject parent = VisualTreeHelper.GetParent(this);
@@ -611,7 +613,7 @@ namespace BrimeZo
                 {
                     forward = hypnogram[i];
                 }
-                if (now != forward)
+                if (now != forward || i == hypnogram.Length)
                 {
 
                     System.Windows.Shapes.Line line1 = new System.Windows.Shapes.Line();
@@ -630,7 +632,7 @@ namespace BrimeZo
                         line1.StrokeThickness = thickness;
                     }
                     myHypCanvas.Children.Add(line1);
-                    if (i < hypnogram.Length - 1)
+                    if (i < hypnogram.Length)
                     {
                         System.Windows.Shapes.Line line2 = new System.Windows.Shapes.Line();
                         line2.X1 = line1.X2;

@@ -57,7 +57,7 @@ namespace BrimeZo
             rd.Height = new GridLength(1, GridUnitType.Auto);
             wv.VerticalAlignment = VerticalAlignment.Top;
             TracksHolder.RowDefinitions.Add(rd);
-            Grid.SetRow(wv, TracksHolder.RowDefinitions.Count - 1);
+            Grid.SetRow(wv, TracksHolder.Children.Count);
             TracksHolder.Children.Add(wv);
         }
 
@@ -107,8 +107,7 @@ namespace BrimeZo
             if (i == TracksHolder.Children.Count - 1) return;
             TracksHolder.Children.RemoveAt(i);
             TracksHolder.Children.Insert(i + 1, sender);
-            Grid.SetRow(TracksHolder.Children[i], i);
-            Grid.SetRow(TracksHolder.Children[i + 1], i + 1);
+            RenumberRows();
 
         }
 
@@ -119,8 +118,14 @@ namespace BrimeZo
             if (i == 0) return;
             TracksHolder.Children.RemoveAt(i);
             TracksHolder.Children.Insert(i - 1, sender);
-            Grid.SetRow(TracksHolder.Children[i], i);
-            Grid.SetRow(TracksHolder.Children[i - 1], i - 1);
+            RenumberRows();
+        }
+
+        // each track's row is its place among the children
+        void RenumberRows()
+        {
+            for (int k = 0; k < TracksHolder.Children.Count; k++)
+                Grid.SetRow(TracksHolder.Children[k], k);
         }
 
         private void Wv_MustRedraw(WPFWaveViewer sender)
@@ -136,17 +141,20 @@ namespace BrimeZo
         public void RemoveAllTracks()
         {
             TracksHolder.Children.Clear();
+            TracksHolder.RowDefinitions.Clear();
         }
 
         public void RemoveTrack(WPFWaveViewer wv)
         {
             TracksHolder.Children.Remove(wv);
+            RenumberRows();
             EnsureAllTracksVisible();
         }
 
         private void Wv_TrackClosed(WPFWaveViewer sender)
         {
             TracksHolder.Children.Remove(sender);
+            RenumberRows();
             EnsureAllTracksVisible();
         }
 

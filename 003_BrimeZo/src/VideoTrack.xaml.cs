@@ -125,7 +125,7 @@ namespace BrimeZo
                     System.IO.DirectoryInfo d = new System.IO.DirectoryInfo(path + "\\video");
                     foreach(System.IO.FileInfo fi in d.GetFiles())
                     {
-                        frames.Add(fi.Name.Replace(".jpg", ""));
+                        if (long.TryParse(fi.Name.Replace(".jpg", ""), out _)) frames.Add(fi.Name.Replace(".jpg", ""));
                     }
                     try { 
                         frames = frames.OrderBy(x => long.Parse(x)).ToList();
@@ -142,6 +142,7 @@ namespace BrimeZo
                 
 
             }
+            if (frames.Count == 0) return;
             var wid = this.ActualWidth - 30;
             
             BitmapImage b = null;
@@ -154,6 +155,7 @@ namespace BrimeZo
             if (frameWidth == 0) return;
 
             double nWid = Math.Floor(wid / frameWidth);
+            if (nWid < 1) return;
             frameWidth = wid / nWid;
             double width = frameWidth;
             ThumbnailPanel.Children.Clear();
