@@ -117,7 +117,7 @@ public class JaldeDexTests
         var file = Path.GetTempFileName();
         var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
         System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
-        try { SelreRex.EDFSave.CreateEDF(file, 0, 65535, "EEG L", "uV", -100, 100, new string('p', 100), new DateTime(2026, 1, 2, 3, 4, 5)); }
+        try { SelreRex.EDFSave.CreateEDF(file, 0, 65535, "EEG L", "uV", -100, 100, "\u00e9" + new string('p', 100), new DateTime(2026, 1, 2, 3, 4, 5)); }
         finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         Assert.Equal(512, new FileInfo(file).Length);
         Assert.StartsWith("Startdate 02-Jan-2026", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(file), 88, 80));

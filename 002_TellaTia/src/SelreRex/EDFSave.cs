@@ -67,7 +67,7 @@ namespace SelreRex
                 if (File.Exists(filename))
                     File.Delete(filename);
 
-                using (StreamWriter sw = new StreamWriter(filename, false))
+                using (StreamWriter sw = new StreamWriter(filename, false, Encoding.ASCII))
                 {
                     // creation. write header
                     float secondsperrecord = 43200f;

@@ -88,7 +88,7 @@ namespace SelreRex
                     File.Delete(filename);
                 }
 
-                using (StreamWriter Sw = new StreamWriter(filename, false))
+                using (StreamWriter Sw = new StreamWriter(filename, false, Encoding.ASCII))
                 {
 
 
