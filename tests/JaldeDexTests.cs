@@ -264,6 +264,9 @@ public class JaldeDexTests
         var eog = Misc.add(Sine(fs * 4, 0.7, 80), Noise(fs * 4, 5, 3));
         Assert.True(Bubbler.BubbleCorrelationEnvelope(eog, Misc.multiply(eog, -1)).corr < -0.9);
         Assert.True(Bubbler.BubbleCorrelationEnvelope(eog, eog).corr > 0.9);
+        var alpha = Sine(300, 10.24, 50);
+        var turned = alpha.Select((v, t) => t < 150 ? -v : v).ToArray();
+        Assert.Equal(155, Bubbler.BubbleCorrelationEnvelope(alpha, turned).epos);
     }
 
     [Fact]

@@ -45,6 +45,7 @@ namespace BrimeZo
                 PngBitmapEncoder encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(wbm));
                 encoder.Save(stream);
+                stream.Seek(0, SeekOrigin.Begin);
                 bmImage.BeginInit();
                 bmImage.CacheOption = BitmapCacheOption.OnLoad;
                 bmImage.StreamSource = stream;

@@ -72,7 +72,7 @@ namespace JaldeDex
 
                 var val = Misc.GetSignalMaxCI(summaryLeft.ToArray());
                 if (val.C > 0)
-                    epos2 = wins[val.I].endpos;
+                    epos2 = wins[val.I + 1].endpos;
             }
 
             bc.spos = 1;

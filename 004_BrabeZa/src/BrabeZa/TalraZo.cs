@@ -1368,6 +1368,8 @@ namespace BrabeZa
         else
           sck.oem_authentication_requested = true;
       }
+      if (!sck.authenticated)
+        return;
 
       /************** VIDEO *************/
       if (dd1[0] == "WEBCAMS" && !IsRunningOnMono())
