@@ -188,6 +188,7 @@ namespace TellaTia
 		public bool button3;
                 bool LocalServerNotificationsEnabled = true;
 		public bool sd_conversion_in_progress = false;
+		readonly object packetLock = new object();
 
 		public bool sunrise_in_progress = false;
 		bool sunrise_shutdown = false;
@@ -389,7 +390,7 @@ namespace TellaTia
 		public void ConvertSDFile(string src, string dest, DateTime creationDate)
 		{
 			sd_conversion_in_progress = true;
-			this.pos = 0;
+			lock (packetLock) this.pos = 0; // after any live packet in progress
 			new System.Threading.Thread(new ThreadStart(
 				delegate
 				{
@@ -942,8 +943,9 @@ namespace TellaTia
 									if (packettype >= 1 && packettype <= 11 && ddd.Length == TALRAZO_PACKET_LENGTH)
 									{
 										okPacket = true;
-										if (!sd_conversion_in_progress)
-											ProcessDataPacket(ddd, true);
+										lock (packetLock)
+											if (!sd_conversion_in_progress)
+												ProcessDataPacket(ddd, true);
 									}
 								}
 								else
